@@ -173,7 +173,7 @@ namespace Welvitec.MdnsResponder.Lib
             // silently; for example 70000 is advertised as 4464.
             var profile = new ServiceProfile(
                 instanceName: instance,
-                serviceType: _options.ServiceType,
+                serviceName: _options.ServiceType,
                 port: (ushort)_options.Port);
 
             // add TXT properties
