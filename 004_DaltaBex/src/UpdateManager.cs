@@ -441,7 +441,7 @@ namespace DaltaBex
         /// Tries ProductVersion, then FileVersion, then the file name; returns null only if all
         /// three yield nothing parseable.
         /// </summary>
-        private Version? ExtractVersionFromExe(string exePath)
+        internal Version? ExtractVersionFromExe(string exePath)
         {
             try
             {
