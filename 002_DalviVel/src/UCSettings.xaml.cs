@@ -63,10 +63,9 @@ namespace DalviVel
             if (configuration != null)
             {
                 txtIpAddress.Text = configuration.URL;
+                cbInterfaceID.SelectedIndex = configuration.InterfaceId - 1; // Combobox uses a zero based index vs our 1 based index. Because of this, we need to subtract 1.
                 ToggleButtonChecked = configuration.RoomsControlEnabled;
                 CameraToggleButtonChecked = configuration.CameraControlEnabled;
-
-                cbInterfaceID.SelectedIndex = configuration.InterfaceId - 1; // Combobox uses a zero based index vs our 1 based index. Because of this, we need to subtract 1.
 
             }
             else

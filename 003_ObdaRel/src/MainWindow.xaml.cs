@@ -106,6 +106,9 @@ namespace ObdaRel
 
             //Camera controls
             cameraComboboxControl.CameraSelectionChanged += CameraComboboxControl_CameraSelectionChanged;
+            cameraControls.PanRequested += CameraControls_PanRequested;
+            cameraControls.ZoomValueChanged += CameraControls_ZoomValueChanged;
+            cameraControls.EptzModeChanged += CameraControls_EptzModeChanged;
         }
 
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -1523,7 +1526,7 @@ namespace ObdaRel
                     }
 
                     // Any integer is cast. A value outside the defined modes becomes an unnamed
-                    // EptzMode, and every value other than None takes the auto-mode path below.
+                    // EptzMode, and every value other than Off takes the auto-mode path below.
                     EptzMode eptzMode = (EptzMode)modeInt;
                     RaltaTor.Logger.Log($"Current eptz_mode: {modeInt} ({eptzMode})");
 
@@ -1537,7 +1540,7 @@ namespace ObdaRel
                     UpdateManualControlStates();
 
                     // Reset Zoom Out when auto mode is active on load so manual controls start from minimum zoom.
-                    if (eptzMode != EptzMode.None && selectedCamera != null)
+                    if (eptzMode != EptzMode.Off && selectedCamera != null)
                     {
                         RaltaTor.Logger.Log($"Auto mode active on load – resetting zoom to minimum ({selectedCamera.ZoomMin})");
                         this.Dispatcher.Invoke(() =>
@@ -1758,7 +1761,7 @@ namespace ObdaRel
             // Manual (None): refresh the camera position right away.
             // Auto (AutoFrame / Tiling): poll until zoom stabilizes, then refresh.
             UpdateManualControlStates();
-            if (mode == EptzMode.None)
+            if (mode == EptzMode.Off)
             {
                 await RefreshCameraPositionAsync();
             }
