@@ -144,8 +144,8 @@ namespace Welvitec.AgentManager.Service
                 builder.Services.AddSingleton<IMdnsResponder>(sp =>
                 {
                     var mdnsOptions = sp.GetRequiredService<IOptions<MdnsResponderOptions>>().Value;
-                    var mdnsResponderLogger = sp.GetRequiredService<ILogger<MdnsResponder>>();
-                    return new MdnsResponder(mdnsOptions, mdnsResponderLogger);
+                    var mdnsResponderLogger = sp.GetRequiredService<ILogger<Welvitec.MdnsResponder.Lib.MdnsResponder>>();
+                    return new Welvitec.MdnsResponder.Lib.MdnsResponder(mdnsOptions, mdnsResponderLogger);
                 });
                 builder.Services.AddHostedService<MdnsResponderHostedService>();
 

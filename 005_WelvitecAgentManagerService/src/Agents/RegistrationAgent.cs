@@ -227,7 +227,7 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
         _logger.LogInformation("Registered event handler attached for SerialNumber={serial}", SerialNumber);
         
         // Check if already registered - if so, immediately fire event to create operations
-        bool isAlreadyRegistered = _registrationWatcher.IsRegistered(Id);
+        bool isAlreadyRegistered = _registrationWatcher.IsRegistered(Id) || (DeviceContext.DeviceId != null && _registrationWatcher.IsRegistered(DeviceContext.DeviceId));
         _logger.LogInformation("Registration check for SerialNumber={serial}: IsRegistered={isRegistered}", 
             SerialNumber, isAlreadyRegistered);
         
@@ -633,8 +633,10 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
     private void OnRegistrationDetected(object? sender, DeviceRegistrationEventArgs e)
     {
         // Registration watcher may detect MULTIPLE device IDs (service + multiple ephemeral processes)
-        // Only handle registration for THIS device
-        if (!string.Equals(e.DeviceId, SerialNumber, StringComparison.OrdinalIgnoreCase))
+        // Only handle registration for THIS device: the watcher names a peripheral by its serial
+        // number and the compute device by its cloud device ID
+        if (!string.Equals(e.DeviceId, SerialNumber, StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(e.DeviceId, DeviceContext.DeviceId, StringComparison.OrdinalIgnoreCase))
         {
             _logger.LogTrace("Registration event for {eventDeviceId} ignored by agent with SerialNumber={thisSerial}", 
                 e.DeviceId, SerialNumber);
@@ -693,7 +695,7 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
             }
 
             // Subscribe to ephemeral public key requests
-            var ephemeralPublicKeySubject = TopicBuilder.RegisterPublicKey(requireEphemeral: true, ephemeralId: _ephemeralId);
+            var ephemeralPublicKeySubject = TopicBuilder.RegisterPublicKey(useIdInSubject: true, ephemeralId: _ephemeralId);
             _ephemeralPublicKeySubject = ephemeralPublicKeySubject;
             _logger.LogInformation("Subscribing to ephemeral public key subject: {Subject} for SerialNumber={serial}", 
                 ephemeralPublicKeySubject, SerialNumber);
@@ -718,7 +720,7 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
             }
 
             // Subscribe to ephemeral JWT delivery
-            var ephemeralJwtSubject = TopicBuilder.RegisterJwt(requireEphemeral: true, ephemeralId: _ephemeralId);
+            var ephemeralJwtSubject = TopicBuilder.RegisterJwt(useIdInSubject: true, ephemeralId: _ephemeralId);
             _ephemeralJwtSubject = ephemeralJwtSubject;
             _logger.LogInformation("Subscribing to ephemeral JWT subject: {Subject} for SerialNumber={serial}", 
                 ephemeralJwtSubject, SerialNumber);
@@ -743,7 +745,7 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
             }
 
             // Subscribe to ephemeral registration test
-            var ephemeralTestSubject = TopicBuilder.RegisterTest(requireEphemeral: true, ephemeralId: _ephemeralId);
+            var ephemeralTestSubject = TopicBuilder.RegisterTest(useIdInSubject: true, ephemeralId: _ephemeralId);
             _ephemeralTestSubject = ephemeralTestSubject;
             _logger.LogInformation("Subscribing to ephemeral test subject: {Subject} for SerialNumber={serial}", 
                 ephemeralTestSubject, SerialNumber);

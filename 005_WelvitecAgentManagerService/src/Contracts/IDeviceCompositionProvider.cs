@@ -16,6 +16,6 @@ public interface IDeviceCompositionProvider
     /// <summary>
     /// Get the agent descriptors for a specific device type.
     /// </summary>
-    public (IReadOnlyList<AgentDescriptor> Agents, bool IsPeripheral) GetAgentDescriptors(
+    public (IReadOnlyList<AgentDescriptor> Agents, bool IncludeRegistration) GetAgentDescriptors(
         string rawDeviceType);
 }

@@ -23,7 +23,7 @@ public interface IRegistrationHandler
     /// </summary>
     /// <param name="jwtData">Encrypted JWT response payload from OOBE device.</param>
     /// <param name="ct">Cancellation token.</param>
-    public Task<(byte[] Payload, string? DeviceId, string? Jwt)> HandleJwtResponseAsync(byte[] jwtData, CancellationToken ct);
+    public Task<(byte[] Response, string? DeviceId, string? Jwt)> HandleJwtResponseAsync(byte[] jwtData, CancellationToken ct);
 
     /// <summary>
     /// Prepares and encrypts a RegistrationProvisioned message from the cached
@@ -31,7 +31,7 @@ public interface IRegistrationHandler
     /// but pings for provisioning + hierarchy.
     /// </summary>
     /// <param name="ct">Cancellation token.</param>
-    public Task<(byte[] Payload, string Subject)?> PrepareProvisionedMessageAsync(CancellationToken ct);
+    public Task<(byte[] Payload, string? Jwt)?> PrepareProvisionedMessageAsync(CancellationToken ct);
 
     /// <summary>
     /// Loads unified workplace information from configuration file.

@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Welvitec.AgentManager.Service.Services;
-using Welvitec.AgentManager.Service.Services.Consumers;
 using Welvitec.AgentManager.Service.Messaging;
 using Welvitec.AgentManager.Service.Providers;
 using Welvitec.AgentManager.Service.Handlers;

@@ -100,7 +100,7 @@ public class FirmwareUpdateHandler : IFirmwareUpdateHandler
                     deviceStagingDir,
                     serialNumber,
                     timeoutMinutes: _options.DownloadTimeoutMinutes,
-                    maxBytes: _options.MaxDownloadSizeBytes,
+                    maxDownloadBytes: _options.MaxDownloadSizeBytes,
                     ct: ct).ConfigureAwait(false);
 
                 // A null path means the download failed; the USB daemon is only contacted after a

@@ -121,7 +121,7 @@ namespace Welvitec.AgentManager.Service.Handlers
                 var successResponse = new DeviceJwt
                 {
                     ErrorMsg = string.Empty,
-                    StatusCode = EnumHelper.NatsStatus.SuccessCode.ToString()
+                    StatusCode = EnumHelper.NatsStatus.SuccessCode.ToValueString()
                 };
 
                 return (successResponse.ToByteArray(), jwtResponse.DeviceId, jwtResponse.Jwt);

@@ -3,6 +3,7 @@ using NLog;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.Json;
 
 namespace Welvitec.AgentManager.Service.Helpers
 {
@@ -13,6 +14,45 @@ namespace Welvitec.AgentManager.Service.Helpers
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private static string deviceName = string.Empty;
+
+        /// <summary>
+        /// Writes the relay server's configuration file (options.ConfigDirectory, a file path) from
+        /// the configured device values. ModelName is a format: {0} is the detected device name
+        /// (MTR or ZOOM, empty off Windows), {1} is left empty.
+        /// </summary>
+        /// <exception cref="UnauthorizedAccessException">The file's folder is not writable.</exception>
+        public static void SetupRelayServerConfiguration(RelayServerConfigOptions options)
+        {
+            var configDirectory = Path.GetDirectoryName(options.ConfigDirectory) ?? string.Empty;
+            if (!HasWritePermission(configDirectory))
+            {
+                throw new UnauthorizedAccessException($"Cannot write the relay server configuration in '{configDirectory}'.");
+            }
+
+            deviceName = GetDeviceName();
+            var configuration = new RelayServerConfiguration
+            {
+                DeviceInfo = new DeviceInfoConfig
+                {
+                    FirmwareVersion = FirmwareVersionHelper.Resolve(OptionsHelper.ResolveDirectory(options.DaltaBexExePath)),
+                    ModelName = string.Format(options.ModelName, deviceName, string.Empty),
+                    SerialNumber = options.SerialNumber
+                },
+                WorkDir = NormalizePathForGo(options.DataDirectory),
+                LogFile = NormalizePathForGo(options.RelayServerLogFile),
+                LogDir = NormalizePathForGo(Path.GetDirectoryName(options.RelayServerLogFile) ?? RelayServerDefaults.LogDir),
+                NSSMLogsDir = NormalizePathForGo(RelayServerDefaults.NSSMLogsDir)
+            };
+
+            var json = JsonSerializer.Serialize(configuration, new JsonSerializerOptions { WriteIndented = true });
+            // An unchanged file is left alone, so its watchers see no change.
+            if (TryReadFile(options.ConfigDirectory) != json)
+            {
+                File.WriteAllText(options.ConfigDirectory, json);
+            }
+            _logger.Info("Relay server configuration at {Path}: Model={Model}, Serial={Serial}, Firmware={Firmware}",
+                options.ConfigDirectory, configuration.DeviceInfo.ModelName, configuration.DeviceInfo.SerialNumber, configuration.DeviceInfo.FirmwareVersion);
+        }
 
         /// <summary>
         /// Normalizes a path by replacing backslashes with forward slashes.

@@ -13,7 +13,7 @@ namespace Welvitec.AgentManager.Service.Helpers
         /// <summary>
         /// Default relative path for the workplace data folder
         /// </summary>
-        public const string DefaultDataDirectoryRelative = "Welvitec\\Workplace\\Data";
+        public const string DefaultDataDirectoryRelative = "Welvitec/Workplace/Data";
 
         /// <summary>
         /// Subdirectory name for peripheral device persistence
@@ -33,7 +33,7 @@ namespace Welvitec.AgentManager.Service.Helpers
         /// <summary>
         /// Default directory for temporary firmware staging
         /// </summary>
-        public const string DefaultFirmwareStagingDirectoryRelative = "Welvitec\\DaltaBex\\Updates";
+        public const string DefaultFirmwareStagingDirectoryRelative = "Welvitec/DaltaBex/Updates";
 
         /// <summary>
         /// Default timeout for firmware download operations in minutes
@@ -232,10 +232,10 @@ namespace Welvitec.AgentManager.Service.Helpers
         /// </summary>
         private static readonly Lazy<string[]> AllowedExecutableBasePaths = new(() => new[]
         {
-            Path.GetFullPath(ProgramDataPath), // %ProgramData% Windows base path
-            Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)), // %ProgramFiles%
-            Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)), // %ProgramFiles(x86)%
-        });
+            ProgramDataPath, // %ProgramData% Windows base path
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), // %ProgramFiles%
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), // %ProgramFiles(x86)%
+        }.Where(p => p.Length > 0).Select(Path.GetFullPath).ToArray()); // the Program Files folders are "" off Windows
 
         /// <summary>
         /// Allowed executable names (case-insensitive) for Agent Manager service.

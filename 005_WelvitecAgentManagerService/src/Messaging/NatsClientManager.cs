@@ -212,7 +212,7 @@ namespace Welvitec.AgentManager.Service.Messaging {
 
                 // The check above and the Add below take the lock separately. The lock is not held
                 // while the NATS subscription is created.
-                var messages = _connection.SubscribeAsync<T>(subject, ct: ct);
+                var messages = _connection.SubscribeAsync<T>(subject, cancellationToken: ct);
 
                 var id = Guid.NewGuid();
                 var subscription = new NatsSubscription<T>(messages, subject, _logger);
@@ -299,7 +299,7 @@ namespace Welvitec.AgentManager.Service.Messaging {
                     }
                 }
 
-                var messages = _connection.SubscribeAsync<T>(subject, ct: ct);
+                var messages = _connection.SubscribeAsync<T>(subject, cancellationToken: ct);
 
                 var id = Guid.NewGuid();
                 var subscription = new NatsSubscription<T>(messages, subject, _logger);
@@ -381,7 +381,7 @@ namespace Welvitec.AgentManager.Service.Messaging {
                     }
                 }
 
-                var messages = _connection.SubscribeAsync<T>(subject, ct: ct);
+                var messages = _connection.SubscribeAsync<T>(subject, cancellationToken: ct);
 
                 var id = Guid.NewGuid();
                 var subscription = new NatsSubscription<T>(messages, subject, _logger);

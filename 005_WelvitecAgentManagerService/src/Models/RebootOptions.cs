@@ -4,35 +4,6 @@ using System.Text.Json.Serialization;
 namespace Welvitec.AgentManager.Service.Models
 {
     /// <summary>
-    /// Specifies the method to use for computer/device reboot.
-    /// </summary>
-    public enum ComputeRebootMethod
-    {
-        /// <summary>
-        /// Use Win32_OperatingSystem.Reboot() for direct OS-level reboot.
-        /// More forceful, works even if Windows is unresponsive.
-        /// Requires elevated permissions.
-        /// </summary>
-        Win32OperatingSystem,
-
-        /// <summary>
-        /// Use Win32_OperatingSystem.Reboot() from root\CIMV2 namespace with explicit constructor.
-        /// </summary>
-        Win32OperatingSystemCimv2,
-
-        /// <summary>
-        /// Use Win32_OperatingSystem.Reboot() from ROOT namespace (root\Cimv2).
-        /// </summary>
-        Win32OperatingSystemRoot,
-
-        /// <summary>
-        /// Use shutdown.exe command for graceful reboot.
-        /// More standard, Windows can refuse the reboot if processes are running.
-        /// </summary>
-        ShutdownExecutable,
-    }
-
-    /// <summary>
     /// Configuration for computer and device reboot operations.
     /// </summary>
     public class RebootOptions

@@ -3,15 +3,20 @@ using Welvitec.AgentManager.Service.Models;
 using Grpc.Core;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using UsbManager;
 
 namespace Welvitec.AgentManager.Service.Services;
 
 public class GrpcClient : GrpcClientBase<UsbManagerService.UsbManagerServiceClient>, IGrpcClient
 {
+    public GrpcClient(IOptions<GrpcOptions> options, ILogger<GrpcClient> logger)
+        : this(options.Value, logger)
+    {
+    }
+
     /// <summary>
-    /// The constructor is protected, so instances come from a derived type or a factory rather than
-    /// from new.
+    /// For derived types that bring their own options.
     /// </summary>
     protected GrpcClient(GrpcOptions options, ILogger logger)
         : base(options, logger)

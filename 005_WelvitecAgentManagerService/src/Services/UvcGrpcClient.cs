@@ -17,6 +17,11 @@ public sealed class UvcGrpcClient : GrpcClientBase<CameraService.CameraServiceCl
 {
     public const string OptionsName = "UvcGrpcConfiguration";
 
+    public UvcGrpcClient(IOptionsMonitor<GrpcOptions> options, ILogger<UvcGrpcClient> logger)
+        : base(options.Get(OptionsName), logger)
+    {
+    }
+
     protected override CameraService.CameraServiceClient CreateClient(GrpcChannel channel)
     {
         return new CameraService.CameraServiceClient(channel);

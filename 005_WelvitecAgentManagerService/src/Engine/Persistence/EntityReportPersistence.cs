@@ -75,7 +75,7 @@ public class EntityReportPersistence : IDisposable
             File.WriteAllBytes(filePath, dataBytes);
             _logger.LogDebug("Persisted {FileId} to {Path} ({Bytes} bytes)", fileId, filePath, sizeBytes);
 
-            if (_saveJsonFormat && fileId == FileId.EntityReport)
+            if (_saveJsonFormat && fileId == FileId.PersistedEntityReport)
             {
                 var jsonPath = Path.ChangeExtension(filePath, ".json");
                 SaveBufferAsJson(dataBytes, jsonPath);
@@ -147,7 +147,7 @@ public class EntityReportPersistence : IDisposable
 
     private static string GetFilename(FileId fileId) => fileId switch
     {
-        FileId.EntityReport => "entity_report.pb",
+        FileId.PersistedEntityReport => "entity_report.pb",
         _ => $"file_{(int)fileId}.dat"
     };
 

@@ -141,12 +141,12 @@ public sealed class ComponentFactory : IComponentFactory
         // "base.eptz_enable" gives "X1.base.eptz_enable".
         return new BoolSettingComponent(
             friendlyName: definition.FriendlyName,
-            id: $"{deviceModel}.{definition.Name}",
-            pathIds: [routeId],
-            enableMirrorKeysZeroIndex: [],
-            enableMirrorKeys: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
+            applicationKey: $"{deviceModel}.{definition.Name}",
+            routes: [routeId],
+            groups: [],
+            conformances: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
             settingName: definition.Name,
-            rawSettingValue: boolValue,
+            initialValue: boolValue,
             logger: _logger,
             updateCallback: updateCallback
         );
@@ -177,12 +177,12 @@ public sealed class ComponentFactory : IComponentFactory
 
         return new IntSettingComponent(
             friendlyName: definition.FriendlyName,
-            id: $"{deviceModel}.{definition.Name}",
-            pathIds: [routeId],
-            enableMirrorKeysZeroIndex: [],
-            enableMirrorKeys: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
+            applicationKey: $"{deviceModel}.{definition.Name}",
+            routes: [routeId],
+            groups: [],
+            conformances: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
             settingName: definition.Name,
-            rawSettingValue: intValue,
+            initialValue: intValue,
             logger: _logger,
             updateCallback: updateCallback
         );
@@ -236,14 +236,14 @@ public sealed class ComponentFactory : IComponentFactory
         // check took place above.
         return new UintSettingComponent(
             friendlyName: definition.FriendlyName,
-            id: $"{deviceModel}.{definition.Name}",
-            pathIds: [routeId],
-            enableMirrorKeysZeroIndex: [],
-            enableMirrorKeys: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
+            applicationKey: $"{deviceModel}.{definition.Name}",
+            routes: [routeId],
+            groups: [],
+            conformances: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
             settingName: definition.Name,
-            rawSettingValue: uintValue,
-            min: definition.UInt32Meta?.Min,
-            max: definition.UInt32Meta?.Max,
+            initialValue: uintValue,
+            minValue: definition.UInt32Meta?.Min,
+            maxValue: definition.UInt32Meta?.Max,
             logger: _logger,
             updateCallback: updateCallback
         );
@@ -280,12 +280,12 @@ public sealed class ComponentFactory : IComponentFactory
         // the same tables.
         return new StringSettingComponent(
             friendlyName: definition.FriendlyName,
-            id: $"{deviceModel}.{definition.Name}",
-            pathIds: [routeId],
-            enableMirrorKeysZeroIndex: [],
-            enableMirrorKeys: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
+            applicationKey: $"{deviceModel}.{definition.Name}",
+            routes: [routeId],
+            groups: [],
+            conformances: [definition.PathSegments[^1]],  // Original UVC setting name (last segment of path)
             settingName: definition.Name,
-            rawSettingValue: stringValue,
+            initialValue: stringValue,
             availableOptions: definition.StringMeta?.AvailableOptions,
             availableOptionsGrpc: definition.StringMeta?.AvailableOptionsGrpc,
             logger: _logger,
