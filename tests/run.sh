@@ -4,9 +4,11 @@
 # Needs root (ip netns). Packages are restored by the build, before entering the namespace.
 set -e
 cd "$(dirname "$0")/.."
+# pwsh (the PowerShell dotnet tool) runs 005's log bundling and BIOS scripts
+export PATH="$PATH:$HOME/.dotnet/tools"
 dotnet build Program.sln
 ip netns list | grep -qw progtest || ip netns add progtest
 ip netns exec progtest ip link set lo up
 ip netns exec progtest ip link set lo multicast on
 ip netns exec progtest ip route replace 224.0.0.0/4 dev lo
-ip netns exec progtest dotnet test Program.sln --no-build "$@"
+ip netns exec progtest dotnet test Program.sln --no-build -m:1 "$@"

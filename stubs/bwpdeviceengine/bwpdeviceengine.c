@@ -324,6 +324,7 @@ API int bwp_deveng_nats_client_connect(Engine *e, const NatsConfig *c)
     if (s == NATS_OK) s = natsOptions_SetAllowReconnect(o, c->allow_reconnect != 0);
     if (s == NATS_OK) s = natsConnection_Connect(&nc, o);
     if (s == NATS_OK) s = natsConnection_SubscribeSync(&sub, nc, subject);
+    if (s == NATS_OK) s = natsConnection_Flush(nc); /* the server has the subscription when this returns */
     natsOptions_Destroy(o);
     if (s != NATS_OK) {
         say(0, "NATS connect to %s failed: %s", c->url, natsStatus_GetText(s));

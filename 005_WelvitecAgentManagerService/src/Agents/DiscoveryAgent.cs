@@ -384,7 +384,8 @@ public class DiscoveryAgent : BaseAgent, IDiscoveryAgent
         _connectionManager.NatsInfoDisconnected -= OnInfoServerDisconnectedHandler;
 
         // Disposed synchronously and without taking _subscriptionLock, because OnStopping cannot
-        // await.
+        // await. Removing the device's entries from the info client lets a later agent subscribe.
+        _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).GetAwaiter().GetResult();
         _discoverySubscription?.Dispose();
         _discoverySubscription = null;
         // After this, any event handler still running that reaches the lock throws

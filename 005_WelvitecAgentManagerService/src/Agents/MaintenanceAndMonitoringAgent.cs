@@ -664,7 +664,7 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
         try
         {
             var replyTo = msg.ReplyTo;
-            var data = msg.Data;
+            var data = msg.Data ?? Array.Empty<byte>(); // an empty UnregisterRequest arrives as no payload
             var requestHeaders = new NatsHeaders();
             if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var ucc))
             {

@@ -447,7 +447,8 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
         _connectionManager.NatsRelayReconnected -= OnRelayServerReconnectedHandler;
         _connectionManager.NatsRelayDisconnected -= OnRelayServerDisconnectedHandler;
         
-        // Dispose ephemeral subscriptions
+        // Dispose ephemeral subscriptions, removing them from the info client so a later agent can subscribe
+        _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).GetAwaiter().GetResult();
         _ephemeralPublicKeySubscription?.Dispose();
         _ephemeralPublicKeySubscription = null;
         

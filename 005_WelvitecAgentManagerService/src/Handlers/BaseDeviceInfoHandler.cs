@@ -259,10 +259,15 @@ public abstract class BaseDeviceInfoHandler : IDeviceInfoHandler
     }
 
     /// <summary>
-    /// Gets the organization ID for device ownership.
-    /// Default implementation returns "org1".
+    /// The device's organisation, from its registration; set by the handler factory.
     /// </summary>
-    protected virtual string GetOrgId() => "org1";
+    public string OrgId { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Gets the organization ID for device ownership.
+    /// Default implementation returns <see cref="OrgId"/>.
+    /// </summary>
+    protected virtual string GetOrgId() => OrgId;
 
     /// <summary>
     /// Gets the device description string.

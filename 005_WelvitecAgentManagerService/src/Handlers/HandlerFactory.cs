@@ -190,6 +190,11 @@ public class HandlerFactory : IHandlerFactory
         IUnregisterHandler? unregister = null;
         IDeviceHierarchyHandler? deviceHierarchy = null;
 
+        // The device's organisation for the status headers: line 2 of the bwpids.txt its
+        // registration wrote ("" while it has none).
+        var bwpids = Path.Combine(registrationOptions.GetDeviceDataDirectory(deviceContext.SerialNumber, deviceContext.IsPeripheral), RegistrationFileNames.BwpIds);
+        var orgId = File.Exists(bwpids) ? File.ReadLines(bwpids).Select(l => l.Trim()).Where(l => l.Length > 0).Skip(1).FirstOrDefault() ?? "" : "";
+
         // A null handlerKeys throws here; an empty list yields a bundle of all nulls.
         foreach (var key in handlerKeys)
         {
@@ -232,7 +237,7 @@ public class HandlerFactory : IHandlerFactory
                             grpcClient,
                             natsClient,
                             deviceContext,
-                            definitionService);
+                            definitionService) { OrgId = orgId };
                     }
                     else
                     {
@@ -241,12 +246,12 @@ public class HandlerFactory : IHandlerFactory
                             deviceInfoProvider,
                             natsClient,
                             deviceContext.GetEffectiveId(),
-                            definitionService);
+                            definitionService) { OrgId = orgId };
                     }
                     break;
 
                 case "METRICS":
-                    metrics = CreateMetricsHandler(natsClient, deviceContext.GetEffectiveId());
+                    metrics = new MetricsHandler(_sp.GetRequiredService<ILogger<MetricsHandler>>(), natsClient, deviceContext.GetEffectiveId()) { OrgId = orgId };
                     break;
 
                 case "LAUNCH":

@@ -28,7 +28,7 @@ namespace Welvitec.AgentManager.Service.Helpers
         /// <summary>
         /// Temporary working directory for unpacked firmware updates
         /// </summary>
-        public const string FirmwareUpdateTempDirectoryRelative = "Welvitec\\FirmwareUpdateTemp";
+        public const string FirmwareUpdateTempDirectoryRelative = "Welvitec/FirmwareUpdateTemp";
 
         /// <summary>
         /// Default directory for temporary firmware staging
@@ -63,7 +63,7 @@ namespace Welvitec.AgentManager.Service.Helpers
         /// <summary>
         /// Default directory for peripheral firmware staging area
         /// </summary>
-        public const string DefaultPeripheralFirmwareStagingDirectoryRelative = "Welvitec\\PeripheralFirmwareStaging";
+        public const string DefaultPeripheralFirmwareStagingDirectoryRelative = "Welvitec/PeripheralFirmwareStaging";
 
         /// <summary>
         /// Gets the program data directory path for Agent Manager configuration
