@@ -38,16 +38,8 @@ public class ComputeUploadEngLogsHandler : IUploadEngLogsHandler
             Directory.CreateDirectory(workDir);
 
             // Script arguments: the zip to write, then the files to put in it (relative to ProgramData).
-            var psi = new ProcessStartInfo(OperatingSystem.IsWindows() ? "powershell.exe" : "pwsh")
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardError = true
-            };
-            foreach (var arg in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File", _options.ScriptPath, zipPath })
-                psi.ArgumentList.Add(arg);
-            foreach (var filePath in _options.FilePaths)
-                psi.ArgumentList.Add(OptionsHelper.ResolveDirectory(filePath));
+            var psi = PowerShellHelper.CreateScriptStartInfo(_options.ScriptPath,
+                _options.FilePaths.Select(OptionsHelper.ResolveDirectory).Prepend(zipPath));
 
             using (var process = Process.Start(psi)!)
             {

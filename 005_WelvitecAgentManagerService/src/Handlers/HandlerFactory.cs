@@ -1,5 +1,6 @@
 using Welvitec.AgentManager.Service.Contracts;
 using Welvitec.AgentManager.Service.Engine.Interfaces;
+using Welvitec.AgentManager.Service.Helpers;
 using Welvitec.AgentManager.Service.Providers;
 using Welvitec.AgentManager.Service.Models;
 using Microsoft.Extensions.DependencyInjection;
@@ -193,7 +194,8 @@ public class HandlerFactory : IHandlerFactory
         // The device's organisation for the status headers: line 2 of the bwpids.txt its
         // registration wrote ("" while it has none).
         var bwpids = Path.Combine(registrationOptions.GetDeviceDataDirectory(deviceContext.SerialNumber, deviceContext.IsPeripheral), RegistrationFileNames.BwpIds);
-        var orgId = File.Exists(bwpids) ? File.ReadLines(bwpids).Select(l => l.Trim()).Where(l => l.Length > 0).Skip(1).FirstOrDefault() ?? "" : "";
+        var orgId = (File.Exists(bwpids) ? RegistrationFileHelper.ReadLinesWithRetry(bwpids, _logger, deviceContext.SerialNumber) : null)
+            ?.Select(l => l.Trim()).Where(l => l.Length > 0).Skip(1).FirstOrDefault() ?? "";
 
         // A null handlerKeys throws here; an empty list yields a bundle of all nulls.
         foreach (var key in handlerKeys)

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Welvitec.AgentManager.Service.Contracts;
+using Welvitec.AgentManager.Service.Helpers;
 using Welvitec.AgentManager.Service.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -46,15 +47,8 @@ public sealed class BYOMService : IBYOMService
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeoutCts.CancelAfter(TimeSpan.FromSeconds(_options.TimeoutSeconds));
 
-        var psi = new ProcessStartInfo(OperatingSystem.IsWindows() ? "powershell.exe" : "pwsh")
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        foreach (var arg in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File", scriptPath })
-            psi.ArgumentList.Add(arg);
+        var psi = PowerShellHelper.CreateScriptStartInfo(scriptPath, Array.Empty<string>());
+        psi.RedirectStandardOutput = true;
         psi.Environment["BIOS_SUPERVISOR_PASSWORD"] = _options.BiosSupervisorPassword;
 
         Process? process = null;
