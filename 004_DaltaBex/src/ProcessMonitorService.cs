@@ -46,7 +46,7 @@ public class ProcessMonitorService : BackgroundService
 
             foreach (var (name, process) in _securityConfig.AllowedProcesses)
             {
-                if (!_started.TryGetValue(name, out var running) || running.HasExited)
+                if ((!_started.TryGetValue(name, out var running) || running.HasExited) && !IsRunning(process))
                 {
                     StartProcess(name, process);
                 }
@@ -54,6 +54,19 @@ public class ProcessMonitorService : BackgroundService
 
             await Task.Delay(CheckInterval, stoppingToken);
         }
+    }
+
+    /// <summary>
+    /// A copy of the program that runs already, started by hand or left by an earlier instance,
+    /// counts as running. The OS names a process by its file name, without ".exe" on Windows.
+    /// </summary>
+    private static bool IsRunning(ProcessConfig process)
+    {
+        var file = Path.GetFileName(process.RelativePath);
+        var running = Process.GetProcessesByName(OperatingSystem.IsWindows() ? Path.GetFileNameWithoutExtension(file) : file);
+        foreach (var copy in running)
+            copy.Dispose();
+        return running.Length > 0;
     }
 
     /// <summary>

@@ -90,8 +90,16 @@ public class DaltaBexTests : IDisposable
     {
         foreach (var name in new[] { "worker_1.2.0.exe", "unsigned_1.2.0.exe", "old_0.9.0.exe" })
             _appFiles.Add(WriteScript(AppContext.BaseDirectory, name));
+        // Started by hand before the service; each start adds a line.
+        var running = WriteScript(AppContext.BaseDirectory, "running_1.2.0.exe");
+        _appFiles.Add(running);
+        File.WriteAllText(running, $"#!/bin/sh\necho started >> \"{Ran("running_1.2.0.exe")}\"\nsleep 60\n");
+        using var byHand = System.Diagnostics.Process.Start(running);
+        await WaitFor(() => File.Exists(Ran("running_1.2.0.exe")));
         using var host = BuildHost(new()
         {
+            ["Security:AllowedProcesses:Running:RelativePath"] = "running_1.2.0.exe",
+            ["Security:AllowedProcesses:Running:RequireSignature"] = "false",
             ["Security:AllowedProcesses:Worker:RelativePath"] = "worker_1.2.0.exe",
             ["Security:AllowedProcesses:Worker:RequireSignature"] = "false",
             ["Security:AllowedProcesses:Unsigned:RelativePath"] = "unsigned_1.2.0.exe",
@@ -102,7 +110,10 @@ public class DaltaBexTests : IDisposable
         await host.StartAsync();
         await WaitFor(() => File.Exists(Ran("worker_1.2.0.exe")));
         await host.StopAsync();
+        await Task.Delay(1000); // a second copy started in the same pass writes its line
+        byHand.Kill(entireProcessTree: true);
 
+        Assert.Single(File.ReadAllLines(Ran("running_1.2.0.exe")));
         Assert.False(File.Exists(Ran("unsigned_1.2.0.exe")));
         Assert.False(File.Exists(Ran("old_0.9.0.exe")));
     }
