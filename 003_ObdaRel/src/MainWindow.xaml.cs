@@ -658,6 +658,7 @@ namespace ObdaRel
 
             this.Dispatcher.Invoke(() =>
             {
+                cameraControls.IsEnabled = true;
                 // Handle zoom control based on configuration.
                 if (uiConfig.HideUnsupportedControls)
                 {
