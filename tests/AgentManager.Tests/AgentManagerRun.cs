@@ -24,7 +24,10 @@ public sealed class AgentManagerRun : IAsyncDisposable
     /// <summary>The service's NLog file log, with the file its start-up archived.</summary>
     public string Log => string.Concat(Directory.GetFiles(Path.Combine(Root, "Workplace/Logs"), "AgentManager*.log").Select(File.ReadAllText));
 
-    public AgentManagerRun(params string[] args)
+    public AgentManagerRun(params string[] args) : this(_ => { }, args) { }
+
+    /// <summary>prepareData gets the service's data folder before the service starts.</summary>
+    public AgentManagerRun(Action<string> prepareData, params string[] args)
     {
         if (!NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback))
             throw new InvalidOperationException("The service runs only in a network namespace that holds just lo (tests/run.sh)");
@@ -33,6 +36,7 @@ public sealed class AgentManagerRun : IAsyncDisposable
             {"devices":[{"serial":"CAM-1","device_type":"VIDI_250","firmware_version":"1.4.2"},
                         {"serial":"MIC-1","device_type":"PARLE","firmware_version":"2.0.7"}]}
             """);
+        prepareData(Data);
         var start = new ProcessStartInfo("unshare", ["--mount", "--pid", "--fork", "--mount-proc", "bash", "-c",
             "mount --bind \"$0\" /usr/share/Welvitec && exec bash \"$@\"", Root,
             Path.Combine(Repo, "005_WelvitecAgentManagerService/run-linux.sh"), .. args])
@@ -63,6 +67,25 @@ public sealed class AgentManagerRun : IAsyncDisposable
             Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
             await Task.Delay(200);
         }
+    }
+
+    /// <summary>The replies to a discovery request on the info server, as the set-up app collects them.</summary>
+    public static async Task<List<JsonNode>> DiscoverAsync(NatsConnection info)
+    {
+        var inbox = info.NewInbox();
+        await using var sub = await info.SubscribeCoreAsync<string>(inbox);
+        await info.PublishAsync("bwp.discover", "", replyTo: inbox);
+        var replies = new List<JsonNode>();
+        using var window = new CancellationTokenSource(TimeSpan.FromSeconds(1.5));
+        try
+        {
+            // Before any agent subscribes the server answers with an empty "no responders" status.
+            await foreach (var msg in sub.Msgs.ReadAllAsync(window.Token))
+                if (msg.Data != null)
+                    replies.Add(JsonNode.Parse(msg.Data)!);
+        }
+        catch (OperationCanceledException) { }
+        return replies;
     }
 }
 
@@ -102,24 +125,7 @@ public sealed class ServiceFixture : IAsyncLifetime
         await Run.DisposeAsync();
     }
 
-    /// <summary>The replies to a discovery request, as the set-up app collects them.</summary>
-    public async Task<List<JsonNode>> DiscoverAsync()
-    {
-        var inbox = Info.NewInbox();
-        await using var sub = await Info.SubscribeCoreAsync<string>(inbox);
-        await Info.PublishAsync("bwp.discover", "", replyTo: inbox);
-        var replies = new List<JsonNode>();
-        using var window = new CancellationTokenSource(TimeSpan.FromSeconds(1.5));
-        try
-        {
-            // Before any agent subscribes the server answers with an empty "no responders" status.
-            await foreach (var msg in sub.Msgs.ReadAllAsync(window.Token))
-                if (msg.Data != null)
-                    replies.Add(JsonNode.Parse(msg.Data)!);
-        }
-        catch (OperationCanceledException) { }
-        return replies;
-    }
+    public Task<List<JsonNode>> DiscoverAsync() => AgentManagerRun.DiscoverAsync(Info);
 
     public bool Published(string subject, DateTime since) => Statuses.Any(s => s.Subject == subject && s.At >= since);
 

@@ -20,9 +20,10 @@ public class MaintenanceCollection;
 
 /// <summary>
 /// The service (AgentManagerRun) with the compute device and both peripherals registered by their
-/// files, statuses every second, a 2 s reboot delay and a 4 KB peripheral download limit; the OS
-/// command stand-ins first on PATH, recording into a file of their own; the blob store stand-in
-/// serving firmware and taking uploads; a cloud-side client on the relay server keeping every status.
+/// files before it starts, statuses every second, a 2 s reboot delay and a 4 KB peripheral
+/// download limit; the OS command stand-ins first on PATH, recording into a file of their own; the
+/// blob store stand-in serving firmware and taking uploads; a cloud-side client on the relay server
+/// keeping every status.
 /// </summary>
 public sealed class MaintenanceRig : IAsyncLifetime
 {
@@ -45,16 +46,18 @@ public sealed class MaintenanceRig : IAsyncLifetime
         _blobStore = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Repo, "stubs/blobstore.py"), Blobs]) { RedirectStandardOutput = true })!;
         BlobUrl = $"http://127.0.0.1:{await _blobStore.StandardOutput.ReadLineAsync()}";
 
-        Run = new AgentManagerRun("--NatsConfiguration:MetricsPublishIntervalSec=1", "--NatsConfiguration:DeviceInfoPublishIntervalSec=1",
-            "--NatsConfiguration:DeviceHierarchyPublishIntervalSec=1", "--RebootOptions:DelaySeconds=2", "--PeripheralFirmwareUpdate:MaxDownloadSizeBytes=4096");
-        foreach (var (folder, deviceId) in new[] { ("", "cloud-pc"), ("Peripherals/CAM-1", "cloud-cam"), ("Peripherals/MIC-1", "cloud-mic") })
+        Run = new AgentManagerRun(data =>
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Run.Data, folder)).FullName;
-            File.WriteAllText(Path.Combine(dir, "bwpids.txt"), $"{deviceId}\norg-9\nloc-9\n");
-            File.WriteAllText(Path.Combine(dir, "credentials.creds"), $"-----BEGIN NATS USER JWT-----\njwt-{deviceId}\n------END NATS USER JWT------\n");
-            File.WriteAllText(Path.Combine(dir, "nats.conf"), "server: nats://127.0.0.1:4224\n");
-            File.WriteAllText(Path.Combine(dir, "keypair.txt"), "UPUBLICKEY\nSUSEED\n");
-        }
+            foreach (var (folder, deviceId) in new[] { ("", "cloud-pc"), ("Peripherals/CAM-1", "cloud-cam"), ("Peripherals/MIC-1", "cloud-mic") })
+            {
+                var dir = Directory.CreateDirectory(Path.Combine(data, folder)).FullName;
+                File.WriteAllText(Path.Combine(dir, "bwpids.txt"), $"{deviceId}\norg-9\nloc-9\n");
+                File.WriteAllText(Path.Combine(dir, "credentials.creds"), $"-----BEGIN NATS USER JWT-----\njwt-{deviceId}\n------END NATS USER JWT------\n");
+                File.WriteAllText(Path.Combine(dir, "nats.conf"), "server: nats://127.0.0.1:4224\n");
+                File.WriteAllText(Path.Combine(dir, "keypair.txt"), "UPUBLICKEY\nSUSEED\n");
+            }
+        }, "--NatsConfiguration:MetricsPublishIntervalSec=1", "--NatsConfiguration:DeviceInfoPublishIntervalSec=1",
+            "--NatsConfiguration:DeviceHierarchyPublishIntervalSec=1", "--RebootOptions:DelaySeconds=2", "--PeripheralFirmwareUpdate:MaxDownloadSizeBytes=4096");
 
         await AgentManagerRun.Until(() => Run.Output.Split("All subscriptions established for MaintenanceAndMonitoringAgent").Length == 4, 90);
         Relay = new NatsConnection(new NatsOpts { Url = "nats://127.0.0.1:4224" });
@@ -109,18 +112,21 @@ public class MaintenanceTests : IClassFixture<MaintenanceRig>
 
         Assert.Equal(ResponseHeader.Types.StatusCode.Success, Assert.IsType<ResponseHeader>(reply.Header).Status);
         Assert.False(File.Exists(Path.Combine(_rig.Run.Data, "Peripherals/MIC-1/bwpids.txt")));
-        // Back to discovery: the only device that answers it.
+        // Back to discovery: it answers without its workplace information.
         await using var info = new NatsConnection(new NatsOpts { Url = "nats://127.0.0.1:4222" });
-        for (var deadline = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(500))
-        {
-            try
-            {
-                var discovery = await info.RequestAsync<string, string>("bwp.discover", "", replyOpts: new NatsSubOpts { Timeout = TimeSpan.FromSeconds(2) });
-                Assert.Equal("MIC-1", (string?)JsonNode.Parse(discovery.Data!)!["Serial"]);
-                break;
-            }
-            catch (NatsException) when (DateTime.UtcNow < deadline) { }
-        }
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); !(await AgentManagerRun.DiscoverAsync(info)).Any(r => (string?)r["Serial"] == "MIC-1" && r["WorkplaceInformation"] == null); )
+            Assert.True(DateTime.UtcNow < deadline, "MIC-1 not back in discovery in time");
+    }
+
+    [Fact]
+    public async Task DevicesRegisteredBeforeTheStartAnswerDiscoveryWithTheirWorkplaceInformation()
+    {
+        await using var info = new NatsConnection(new NatsOpts { Url = "nats://127.0.0.1:4222" });
+
+        var replies = (await AgentManagerRun.DiscoverAsync(info)).ToDictionary(r => (string)r["Serial"]!);
+
+        Assert.Equal("cloud-pc", (string)replies["00000000"]["WorkplaceInformation"]!["DeviceId"]!);
+        Assert.Equal("cloud-cam", (string)replies["CAM-1"]["WorkplaceInformation"]!["DeviceId"]!);
     }
 
     [Fact]

@@ -10,8 +10,8 @@ namespace Welvitec.AgentManager.Service.Services;
 
 /// <summary>
 /// Runs one agent container per device: the compute device described by the relay configuration
-/// file and each peripheral the USB manager reports. An unregistered device runs its discovery
-/// and registration agents; a registered one runs its maintenance and settings agents.
+/// file and each peripheral the USB manager reports. A device runs its discovery and registration
+/// agents; once registered (at once when it already is) also its maintenance and settings agents.
 /// </summary>
 public class HostingManager : IHostedService
 {
@@ -177,7 +177,7 @@ public class HostingManager : IHostedService
             var container = await _containerFactory.CreateAgentContainerAsync(
                 serialNumber, deviceType, deviceModel, deviceModel, isPeripheral, _stopping.Token).ConfigureAwait(false);
             _containers[serialNumber] = container;
-            await StartAgentsAsync(container, container.DeviceContext.IsRegistered).ConfigureAwait(false);
+            await StartAgentsAsync(container, registered: false).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -187,7 +187,8 @@ public class HostingManager : IHostedService
 
     /// <summary>
     /// Starts the operational agents of a registered device (or of a device whose composition
-    /// leaves registration out), else its discovery and registration agents.
+    /// leaves registration out), else its discovery and registration agents; the registration
+    /// agent fires RegistrationReady at once for a device that is already registered.
     /// </summary>
     private async Task StartAgentsAsync(IAgentContainer container, bool registered)
     {
