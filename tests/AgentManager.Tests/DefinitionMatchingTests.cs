@@ -57,14 +57,14 @@ public class DefinitionMatchingTests
     [InlineData("PayloadTypeUInt32", "-1", null)]
     [InlineData("PayloadTypeInt32", "-5", -5)]
     [InlineData("PayloadTypeInt32", "2147483648", null)]
-    [InlineData("PayloadTypeString", "2", "Speaker Tracking")]
+    [InlineData("PayloadTypeString", "8", "Tiling")]
     [InlineData("PayloadTypeString", "9", "Off")]
     public void DeviceValuesConvertToTheSettingsTypeOrDoNotMatch(string type, string json, object? expected)
     {
         var definition = new ComponentDefinition
         {
             Name = "camera.x", Type = type, FriendlyName = "X", DefaultValue = "Off",
-            StringMeta = new StringMetadata { AvailableOptions = ["Off", "Auto Framing", "Speaker Tracking"], AvailableOptionsGrpc = [0, 1, 2] }
+            StringMeta = new StringMetadata { AvailableOptions = ["Off", "Autoframe", "Tiling"], AvailableOptionsGrpc = [0, 1, 8] }
         };
 
         var matched = new SettingsMatchingService(NullLogger<SettingsMatchingService>.Instance, Converter)

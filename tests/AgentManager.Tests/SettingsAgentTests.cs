@@ -233,14 +233,14 @@ public sealed class SettingsAgentTests : IClassFixture<SettingsRig>, IAsyncLifet
         await StartAsync(Camera, "VIDI_250");
         await StartAsync(Bar, "PARLE");
 
-        Assert.Equal("0", await _rig.WriteAsync("dev-" + Camera, "VIDI_250.camera.eptz_mode", new Payload { StringType = new PayloadTypeString { Value = "Auto Framing" } }));
+        Assert.Equal("0", await _rig.WriteAsync("dev-" + Camera, "VIDI_250.camera.eptz_mode", new Payload { StringType = new PayloadTypeString { Value = "Tiling" } }));
         Assert.Equal("0", await _rig.WriteAsync("dev-" + Camera, "VIDI_250.zoom.value", Uint(300)));
         Assert.Equal("0", await _rig.WriteAsync("dev-" + Bar, "PARLE.audio.mic_mute", Bool(true)));
 
         await SettingsRig.Until(() =>
         {
             JsonNode camera = _rig.Device(Camera), bar = _rig.Device(Bar)["settings"]!;
-            return Task.FromResult((int)camera["settings"]!["camera"]!["eptz_mode"]! == 1 && (int)camera["camera"]!["zoom"]!["value"]! == 300
+            return Task.FromResult((int)camera["settings"]!["camera"]!["eptz_mode"]! == 8 && (int)camera["camera"]!["zoom"]!["value"]! == 300
                 && (bool)bar["audio"]!["mic_mute"]! && (bool)bar["led"]!["mute_indicator"]!);
         });
     }
@@ -252,6 +252,8 @@ public sealed class SettingsAgentTests : IClassFixture<SettingsRig>, IAsyncLifet
         var busy = _rig.Services.GetRequiredService<IDeviceBusyStateService>();
 
         Assert.Equal("0", await _rig.WriteAsync("dev-" + Camera, "VIDI_250.camera.brightness", Uint(256)));
+        await Task.Delay(1500);
+        Assert.NotEqual(256, (int)_rig.Device(Camera)["settings"]!["camera"]!["brightness"]!);
         Assert.Equal("0", await _rig.WriteAsync("dev-" + Camera, "VIDI_250.camera.brightness", Uint(255)));
         await SettingsRig.Until(() => Task.FromResult((int)_rig.Device(Camera)["settings"]!["camera"]!["brightness"]! == 255));
         Assert.True(busy.TrySetBusy(Camera, DeviceBusyReason.FirmwareUpdate, true));
