@@ -31,11 +31,12 @@ public class DaltaBexTests : IDisposable
         _appFiles.ForEach(File.Delete);
     }
 
-    // An executable script with an .exe name that leaves "<name>.ran" in the scratch folder when run.
-    private string WriteScript(string folder, string name)
+    // An executable script with an .exe name that leaves "<name>.ran" in the scratch folder when run,
+    // or that runs the given body.
+    private string WriteScript(string folder, string name, string? body = null)
     {
         var path = Path.Combine(folder, name);
-        File.WriteAllText(path, $"#!/bin/sh\ntouch \"{Ran(name)}\"\n");
+        File.WriteAllText(path, $"#!/bin/sh\n{body ?? $"touch \"{Ran(name)}\""}\n");
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
     }
@@ -91,9 +92,8 @@ public class DaltaBexTests : IDisposable
         foreach (var name in new[] { "worker_1.2.0.exe", "unsigned_1.2.0.exe", "old_0.9.0.exe" })
             _appFiles.Add(WriteScript(AppContext.BaseDirectory, name));
         // Started by hand before the service; each start adds a line.
-        var running = WriteScript(AppContext.BaseDirectory, "running_1.2.0.exe");
+        var running = WriteScript(AppContext.BaseDirectory, "running_1.2.0.exe", $"echo started >> \"{Ran("running_1.2.0.exe")}\"\nsleep 60");
         _appFiles.Add(running);
-        File.WriteAllText(running, $"#!/bin/sh\necho started >> \"{Ran("running_1.2.0.exe")}\"\nsleep 60\n");
         using var byHand = System.Diagnostics.Process.Start(running);
         await WaitFor(() => File.Exists(Ran("running_1.2.0.exe")));
         using var host = BuildHost(new()
