@@ -173,9 +173,14 @@ namespace RennoNix
                 // Blocks until the installer exits, so the process is disposed only after the
                 // Exited handler has had its chance to run.
                 vcRedistInstallerProcess.WaitForExit();
+                int exitCode = vcRedistInstallerProcess.ExitCode;
                 vcRedistInstallerProcess.Dispose();
                 Thread.Sleep(1000);
-                Logger.Log($"{startupPath}[INSTALLED SUCCESSFULLY]");
+                // 3010: installed, a restart is still needed (the installer runs with /norestart).
+                if (exitCode == 0 || exitCode == 3010)
+                    Logger.Log($"{startupPath}[INSTALLED SUCCESSFULLY]");
+                else
+                    Logger.Log($"{startupPath}[INSTALL FAILED] ExitCode:[{exitCode}]");
             }
             catch (Exception ex)
             {
