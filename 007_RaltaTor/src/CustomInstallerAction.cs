@@ -53,6 +53,11 @@ namespace RaltaTor
                         // ignored
                     }
                 }
+                // The installer only checks the mutex; holding it would make DalviVel started
+                // meanwhile take itself for a second instance.
+                if (isAlreadyRunning)
+                    mutex.ReleaseMutex();
+                mutex.Dispose();
 
                 Logger.LogUCConnect("=".PadLeft(50, '='));
 

@@ -16,6 +16,9 @@ namespace RaltaTor
 
         private string serverName = ".";
         private NamedPipeClientStream pipeClient;
+        // Guards the pipeClient null check and write against the close and null of the worker
+        // thread and Stop.
+        private readonly object pipeLock = new object();
         private Thread workerThread;
         /// <summary>
         /// Set only after the server replies "Connected"; requests to show the plugin are dropped
@@ -142,11 +145,14 @@ namespace RaltaTor
                 }
                 // Every loop iteration closes its pipe before retrying, so a dropped connection
                 // reconnects straight away with no delay.
-                if (pipeClient != null)
+                lock (pipeLock)
                 {
-                    pipeClient.Close();
-                    pipeClient = null;
-                    Logger.Log("Connection to MTR closed");
+                    if (pipeClient != null)
+                    {
+                        pipeClient.Close();
+                        pipeClient = null;
+                        Logger.Log("Connection to MTR closed");
+                    }
                 }
                 isMTRConnected = false;
             }
@@ -266,18 +272,21 @@ namespace RaltaTor
 
         private void SendMessage(JsonObject jsonMessage)
         {
-            if (jsonMessage != null && pipeClient != null)
+            lock (pipeLock)
             {
-                var message = jsonMessage.ToString();
+                if (jsonMessage != null && pipeClient != null)
+                {
+                    var message = jsonMessage.ToString();
 
-                Logger.Log("MTRPipeClient-> SendMessage: " + message);
+                    Logger.Log("MTRPipeClient-> SendMessage: " + message);
 
-                // Encoded as UTF-16 to match how incoming messages are decoded.
-                byte[] messageBytes = Encoding.Unicode.GetBytes(message);
-                // Write is called from callers' threads while the worker thread may be reading the
-                // same stream.
-                pipeClient.Write(messageBytes, 0, messageBytes.Length);
-                pipeClient.Flush();
+                    // Encoded as UTF-16 to match how incoming messages are decoded.
+                    byte[] messageBytes = Encoding.Unicode.GetBytes(message);
+                    // Write is called from callers' threads while the worker thread may be reading the
+                    // same stream.
+                    pipeClient.Write(messageBytes, 0, messageBytes.Length);
+                    pipeClient.Flush();
+                }
             }
         }
 
@@ -337,12 +346,15 @@ namespace RaltaTor
             {
                 Logger.Log("MTRPipeClient-> Stop");
 
-                if (pipeClient != null)
+                lock (pipeLock)
                 {
-                    // Closing the pipe first unblocks a pending Read or Connect on the worker
-                    // thread.
-                    pipeClient.Close();
-                    pipeClient = null;
+                    if (pipeClient != null)
+                    {
+                        // Closing the pipe first unblocks a pending Read or Connect on the worker
+                        // thread.
+                        pipeClient.Close();
+                        pipeClient = null;
+                    }
                 }
 
                 if (workerThread != null)
