@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 
@@ -58,6 +59,14 @@ public class CodeSignatureVerifier
             catch (System.Security.Cryptography.CryptographicException ex)
             {
                 _logger.LogError("[CodeSignature] {Label}: ✗ File is NOT signed - {Message}", contextLabel, ex.Message);
+                return false;
+            }
+            
+            // The certificate alone says nothing of the file's content: the signature must also
+            // cover the file as it is now.
+            if (!IsAuthenticodeValid(filePath))
+            {
+                _logger.LogError("[CodeSignature] {Label}: ✗ Signature does not match the file", contextLabel);
                 return false;
             }
             
@@ -147,6 +156,73 @@ public class CodeSignatureVerifier
             _logger.LogError(ex, "[CodeSignature] {Label}: Signature verification error", contextLabel);
             return false;
         }
+    }
+    
+    /// <summary>
+    /// Authenticode verification of the file (WinVerifyTrust), which checks its hash against the
+    /// signature. Revocation is left to the chain check, which allows an offline revocation check,
+    /// and an expired certificate passes here when ValidateCertificateExpiry is off. It exists only
+    /// on Windows, so elsewhere every file fails.
+    /// </summary>
+    private bool IsAuthenticodeValid(string filePath)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return false;
+        }
+        
+        var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+        var fileInfo = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = filePath };
+        var pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        Marshal.StructureToPtr(fileInfo, pFile, false);
+        try
+        {
+            var data = new WinTrustData
+            {
+                cbStruct = (uint)Marshal.SizeOf<WinTrustData>(),
+                dwUIChoice = 2,     // WTD_UI_NONE
+                dwUnionChoice = 1,  // WTD_CHOICE_FILE
+                pFile = pFile,
+                dwProvFlags = 0x10  // WTD_REVOCATION_CHECK_NONE
+            };
+            int result = WinVerifyTrust(IntPtr.Zero, ref action, ref data);
+            return result == 0 || (result == unchecked((int)0x800B0101) && !_securityConfig.ValidateCertificateExpiry); // CERT_E_EXPIRED
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+            Marshal.FreeHGlobal(pFile);
+        }
+    }
+    
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+    
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+    
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
+        public IntPtr pSignatureSettings;
     }
     
     /// <summary>
