@@ -54,7 +54,8 @@ namespace DaltaBex
                 if (serviceManagerInstaller == null)
                 {
                     // With no usable installer, leftover .exe files and their .sha256 files are
-                    // removed so they are not picked up later.
+                    // removed so they are not picked up later; an .exe whose .sha256 has not
+                    // arrived yet is kept.
                     DeleteAllInstallers();
                     return false;
                 }
@@ -245,7 +246,8 @@ namespace DaltaBex
 
         /// <summary>
         /// Errors per file are logged and the loop continues; an installer that cannot be deleted
-        /// keeps its hash file.
+        /// keeps its hash file. An installer without a hash file is a download still in progress
+        /// and is kept.
         /// </summary>
         private void DeleteAllInstallers()
         {
@@ -256,6 +258,11 @@ namespace DaltaBex
                 
                 foreach (var installer in allInstallers)
                 {
+                    if (!File.Exists(installer + ".sha256"))
+                    {
+                        continue;
+                    }
+                    
                     try
                     {
                         File.Delete(installer);

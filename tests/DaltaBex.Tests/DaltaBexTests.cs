@@ -162,4 +162,14 @@ public class DaltaBexTests : IDisposable
         Assert.True(File.Exists(zip));
         Assert.Empty(Directory.GetFiles(UpdateFolder, "*.exe"));
     }
+
+    [Fact]
+    public async Task InstallerWhoseHashFileHasNotArrived_IsKeptForLater()
+    {
+        var installer = WriteScript(Directory.CreateDirectory(UpdateFolder).FullName, "DaltaBex_1.0.1.exe");
+
+        Assert.False(await NewUpdateManager(enforceCodeSigning: false).CheckAndApplyUpdate());
+
+        Assert.True(File.Exists(installer));
+    }
 }
