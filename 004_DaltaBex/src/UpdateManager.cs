@@ -383,15 +383,13 @@ namespace DaltaBex
 
                 // Copy updater to temp location
                 var tempUpdaterPath = Path.Combine(
-                    Path.GetTempPath(), 
-                    "WelvitecUpdater",
+                    Directory.CreateTempSubdirectory("WelvitecUpdater").FullName,
                     $"ServiceUpdater_{DateTime.Now:yyyyMMddHHmmss}.exe"
                 );
                 // The updater runs from a timestamped copy in the temp folder, leaving the copy in
-                // the application directory unlocked while the update runs. Two launches within
-                // the same second reuse one name, hence overwrite.
-                var tempUpdaterDir = Path.GetDirectoryName(tempUpdaterPath);
-                if (tempUpdaterDir != null) Directory.CreateDirectory(tempUpdaterDir);
+                // the application directory unlocked while the update runs. The copy's folder is
+                // created new with a unique name for each launch, so no one else can have made it
+                // or put a file in it beforehand.
                 
                 _logger.LogInformation($"[UpdateManager] Copying updater to temp location: {tempUpdaterPath}");
                 File.Copy(_updaterPath, tempUpdaterPath, overwrite: true);

@@ -25,8 +25,7 @@ public class DaltaBexTests : IDisposable
         if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
         var welvitec = Path.GetDirectoryName(DataFolder)!;
         if (Directory.Exists(welvitec) && !Directory.EnumerateFileSystemEntries(welvitec).Any()) Directory.Delete(welvitec);
-        var updaterCopies = Path.Combine(Path.GetTempPath(), "WelvitecUpdater");
-        if (Directory.Exists(updaterCopies)) Directory.Delete(updaterCopies, true);
+        foreach (var updaterCopy in Directory.GetDirectories(Path.GetTempPath(), "WelvitecUpdater*")) Directory.Delete(updaterCopy, true);
         Directory.Delete(_scratch, true);
         _appFiles.ForEach(File.Delete);
     }
@@ -130,6 +129,17 @@ public class DaltaBexTests : IDisposable
         await WaitFor(() => !File.Exists(Manifest));
         Assert.True(File.Exists(Ran("DaltaBex_1.0.1.exe")));
         Assert.Empty(Directory.GetFiles(UpdateFolder));
+    }
+
+    [Fact]
+    public async Task SelfUpdate_RunsUpdaterCopyFromAFolderOnlyTheServiceCanWrite()
+    {
+        WriteInstaller(Directory.CreateDirectory(UpdateFolder).FullName, "DaltaBex_1.0.1.exe");
+
+        Assert.True(await NewUpdateManager(enforceCodeSigning: false).CheckAndApplyUpdate());
+
+        var copyFolder = Assert.Single(Directory.GetDirectories(Path.GetTempPath(), "WelvitecUpdater*"));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(copyFolder));
     }
 
     [Theory]
