@@ -59,6 +59,14 @@ namespace ObdaRel.Tests
         }
 
         [Fact]
+        public void ProfileWithoutModelNameIsSkipped()
+        {
+            var config = Load(@"{ ""cameraProfiles"": [ { ""supportedFeatures"": { ""pan"": true } }, { ""modelName"": ""Cam X1"" } ] }");
+
+            Assert.Equal("Cam X1", config.GetCameraProfile("Cam X1").ModelName);
+        }
+
+        [Fact]
         public void UnreadableFileFallsBackToDefaultsThatHideOptionalControls()
         {
             var config = Load("{ not json");

@@ -162,7 +162,7 @@ namespace ObdaRel.Configuration
 
             // Try exact match first
             CameraProfile exactMatch = _settings?.CameraProfiles?.FirstOrDefault(p =>
-                p.ModelName.Equals(modelName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(p.ModelName, modelName, StringComparison.OrdinalIgnoreCase));
             if (exactMatch != null)
             {
                 Logger.Log($"Found profile for camera: {modelName}");
