@@ -306,9 +306,10 @@ namespace ObdaRel
             _eptzOperationCts?.Cancel();
             _eptzOperationCts?.Dispose();
             _eptzOperationCts = null;
-            // The pan and tilt gate is disposed here. A pan request still awaiting its call will
-            // then hit a disposed semaphore when it releases.
-            _panTiltGate?.Dispose();
+            // The pan and tilt gate is disposed here only when no pan request holds it. A request
+            // still awaiting its call releases it when it ends.
+            if (_panTiltGate.Wait(0))
+                _panTiltGate.Dispose();
 
             // Stop camera polling timer FIRST.
             StopCameraPolling();
