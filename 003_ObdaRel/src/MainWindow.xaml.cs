@@ -160,8 +160,9 @@ namespace ObdaRel
             RaltaTor.Logger.Log($"MainWindow -> WebView_LoadError ->{Environment.NewLine}ErrorText: {e.ErrorText} {Environment.NewLine}ErrorCode: {e.ErrorCode}");
 
             // Errors raised while the camera tab is showing are ignored, so a background failure
-            // does not replace the page or re-arm the retry timer.
-            if (WebViewGrid.Visibility != System.Windows.Visibility.Visible)
+            // does not replace the page or re-arm the retry timer. The browser raises this event
+            // off the dispatcher thread, so the visibility is read there.
+            if (this.Dispatcher.Invoke(() => WebViewGrid.Visibility != System.Windows.Visibility.Visible))
             {
                 RaltaTor.Logger.Log("WebView is not visible - ignoring error");
                 return;
