@@ -77,8 +77,9 @@ namespace DalviVel
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            isLoading = false;
             Configuration();
+            isLoading = false;
+            SaveConfigFile(); // saved once, after the interface id and both toggles are restored.
         }
 
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
