@@ -478,10 +478,12 @@ namespace ObdaRel
                 {
                     ServiceEndpoint endpoint = _configService.GetUsbManagerServiceEndpoint();
                     RaltaTor.Logger.Log($"Connecting to USB Manager gRPC service ({endpoint.GetAddress()})...");
+                    Grpc.Core.Channel? previousChannel = usbManagerChannel;
                     usbManagerChannel = new Grpc.Core.Channel(
                         endpoint.GetAddress(),
                         Grpc.Core.ChannelCredentials.Insecure);
                     usbManagerClient = new UsbManager.UsbManagerService.UsbManagerServiceClient(usbManagerChannel);
+                    _ = previousChannel?.ShutdownAsync();
                     RaltaTor.Logger.Log("USB Manager gRPC client initialized successfully");
                 }
                 catch (System.Exception ex)
