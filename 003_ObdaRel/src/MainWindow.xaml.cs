@@ -506,11 +506,13 @@ namespace ObdaRel
                 ServiceEndpoint endpoint = _configService.GetCameraServiceEndpoint();
                 RaltaTor.Logger.Log($"Connecting to gRPC service to get camera list ({endpoint.GetAddress()})...");
                 // A new channel is created on every call. Each show or load replaces the previous
-                // channel and client without shutting the old ones down.
+                // channel and client, and the previous channel is shut down.
+                Grpc.Core.Channel? previousChannel = grpcChannel;
                 grpcChannel = new Grpc.Core.Channel(
                     endpoint.GetAddress(),
                     Grpc.Core.ChannelCredentials.Insecure);
                 grpcClient = new Duvc.CameraService.CameraServiceClient(grpcChannel);
+                _ = previousChannel?.ShutdownAsync();
 
                 // Call ListDevices.
                 var request = new Duvc.ListDevicesRequest();
