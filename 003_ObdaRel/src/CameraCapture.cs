@@ -328,7 +328,6 @@ namespace ObdaRel
                                 DevicePath = devicePath,
                                 Index = index
                             });
-                            index++;
                         }
                     }
                     finally
@@ -339,6 +338,8 @@ namespace ObdaRel
                         // name was read, so the enumeration does not hold device references.
                         if (moniker[0] != null)
                             Marshal.ReleaseComObject(moniker[0]);
+                        // Every moniker is counted, named or not, as GetVideoDeviceFilter counts them.
+                        index++;
                     }
                 }
             }
