@@ -698,7 +698,7 @@ namespace ObdaRel
                 if (uiConfig.HideUnsupportedControls)
                 {
                     // Mode: Hide unsupported controls.
-                    cameraControls.AutoFrameEnabled = features.Autoframe;
+                    cameraControls.AutoFrameVisible = features.Autoframe;
                 }
                 else
                 {
@@ -711,7 +711,7 @@ namespace ObdaRel
                 if (uiConfig.HideUnsupportedControls)
                 {
                     // Mode: Hide unsupported controls.
-                    cameraControls.TilingEnabled = features.Tiling;
+                    cameraControls.TilingVisible = features.Tiling;
                 }
                 else
                 {
