@@ -928,11 +928,8 @@ namespace ObdaRel
                     return;
                 }
 
-                // Call the private async method
+                // Call the private async method; it updates the camera model with the value set
                 await SetCameraZoomAsync(selectedCamera.Serial, newZoomValue);
-
-                // Update the camera model with new zoom value
-                selectedCamera.ZoomCurrent = newZoomValue;
 
                 // Update button visual states after zoom change
                 UpdatePanTiltButtonStates();
@@ -987,6 +984,8 @@ namespace ObdaRel
                 }
 
                 RaltaTor.Logger.Log($"Zoom successfully set to: {zoomValue}");
+                if (selectedCamera != null)
+                    selectedCamera.ZoomCurrent = zoomValue;
             }
             catch (Grpc.Core.RpcException ex) when (ex.StatusCode == Grpc.Core.StatusCode.DeadlineExceeded)
             {
