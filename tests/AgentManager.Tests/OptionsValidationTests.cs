@@ -11,6 +11,7 @@ public class OptionsValidationTests
     [InlineData("/usr/share/Welvitec/Workplace/nats-server.exe", 300, null)]
     [InlineData("", 5, "ExePath is required.")]
     [InlineData("/tmp/workplace_nats_relay.exe", 5, "is not allowed")]
+    [InlineData("/usr/share-x/Workplace/workplace_nats_relay.exe", 5, "is not allowed")]
     [InlineData("Welvitec/Workplace/nats-server", 5, "is not allowed")]
     [InlineData("Welvitec/../../../tmp/nats-server.exe", 5, "is not allowed")]
     [InlineData("Welvitec/Workplace/workplace_nats_relay.exe", 0, "RestartDelaySeconds must be between 1 and 300")]

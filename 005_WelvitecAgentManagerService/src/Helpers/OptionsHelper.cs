@@ -280,7 +280,7 @@ namespace Welvitec.AgentManager.Service.Helpers
 
                 // Check if path is within allowed base directories
                 var isInAllowedBase = AllowedExecutableBasePaths.Value.Any(basePath =>
-                    resolvedPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase));
+                    resolvedPath.StartsWith(Path.TrimEndingDirectorySeparator(basePath) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
                 if (!isInAllowedBase)
                 {
