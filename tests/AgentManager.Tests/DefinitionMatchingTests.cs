@@ -59,6 +59,7 @@ public class DefinitionMatchingTests
     [InlineData("PayloadTypeInt32", "2147483648", null)]
     [InlineData("PayloadTypeString", "8", "Tiling")]
     [InlineData("PayloadTypeString", "9", "Off")]
+    [InlineData("PayloadTypeString", "\"say \\\"hi\\\"\"", "say \"hi\"")]
     public void DeviceValuesConvertToTheSettingsTypeOrDoNotMatch(string type, string json, object? expected)
     {
         var definition = new ComponentDefinition

@@ -220,18 +220,16 @@ public sealed class SettingsMatchingService(ILogger<SettingsMatchingService> log
     private string ConvertPythonBooleansToJson(string json)
     {
         // Handle escaped JSON in settingsJson string
-        if (json.StartsWith("\"") || json.Contains("\\\""))
+        if (json.StartsWith("\"") || json.StartsWith("{\\\""))
         {
-            // A quoted or backslash-escaped payload is unescaped first, so a JSON string holding
-            // JSON parses as the inner object. The outer quotes stay and still make it a JSON
-            // string.
-            json = Regex.Unescape(json);
+            // A JSON string holding JSON, quoted or with its outer quotes stripped, is decoded to
+            // the inner object; escapes inside an ordinary document's string values are left to
+            // the parser.
+            json = JsonSerializer.Deserialize<string>(json.StartsWith("\"") ? json : $"\"{json}\"")!;
         }
 
-        // The word-boundary match also rewrites True or False inside string values, such as "True
-        // Peak" becoming "true Peak".
-        json = Regex.Replace(json, @"\bTrue\b", "true");
-        json = Regex.Replace(json, @"\bFalse\b", "false");
-        return json;
+        // String values are matched whole and kept, so only bare True and False tokens change.
+        return Regex.Replace(json, @"""(?:[^""\\]|\\.)*""|\b(True|False)\b",
+            m => m.Groups[1].Success ? m.Value.ToLowerInvariant() : m.Value);
     }
 }
