@@ -204,6 +204,20 @@ public class MaintenanceTests : IClassFixture<MaintenanceRig>
     }
 
     [Fact]
+    public async Task AnArchiveThatCannotBeStagedFailsTheDownloadAndNeverReachesTheDevice()
+    {
+        const string refused = "Peripheral firmware download failed. USB daemon will NOT be notified.";
+        var before = _rig.Run.Output.Split(refused).Length;
+        File.WriteAllBytes(Path.Combine(_rig.Blobs, "held.pfa"), RandomBytes(100));
+        Directory.CreateDirectory(Path.Combine(_rig.Run.Root, "PeripheralFirmwareStaging/CAM-1/held.pfa"));
+
+        await _rig.CommandAsync("cloud-cam", "common.update_fw", new UpdateFwRequest { FileLocation = $"{_rig.BlobUrl}/held.pfa" });
+
+        await AgentManagerRun.Until(() => _rig.Run.Output.Split(refused).Length > before);
+        Assert.DoesNotContain("held.pfa", File.Exists(_rig.CommandsLog) ? File.ReadAllText(_rig.CommandsLog) : "");
+    }
+
+    [Fact]
     public async Task AComputeFirmwareUpdateDropsTheInstallerIntoTheServiceManagersUpdatesFolder()
     {
         File.WriteAllBytes(Path.Combine(_rig.Blobs, "WorkplaceSetup.exe"), RandomBytes(2000));

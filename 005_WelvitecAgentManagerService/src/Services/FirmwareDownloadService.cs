@@ -398,6 +398,7 @@ public sealed class FirmwareDownloadService : IFirmwareDownloadService
     /// <summary>
     /// Moves the verified temp file to the configured destination directory.
     /// Uses File.Move (atomic on the same volume). Falls back to copy+delete if cross-volume.
+    /// A failure of both is logged and rethrown, so the download reports no file.
     /// </summary>
     private void MoveToDestination(string sourcePath, string destinationPath, string serialNumber)
     {
@@ -429,6 +430,7 @@ public sealed class FirmwareDownloadService : IFirmwareDownloadService
                 _logger.LogError(copyEx,
                     "Failed to move firmware package via copy+delete fallback. Serial={serial}, Source={src}, Destination={dest}",
                     serialNumber, sourcePath, destinationPath);
+                throw;
             }
         }
         catch (Exception ex)
@@ -436,6 +438,7 @@ public sealed class FirmwareDownloadService : IFirmwareDownloadService
             _logger.LogError(ex,
                 "Unexpected error moving firmware package to destination. Serial={serial}, Source={src}, Destination={dest}",
                 serialNumber, sourcePath, destinationPath);
+            throw;
         }
     }
 
