@@ -88,7 +88,15 @@ public class FirmwareUpdateHandler : IFirmwareUpdateHandler
 
             // Waiting honours only the caller's token, not the inactivity token, so a queued
             // update is never timed out while it waits for another update of the same serial.
-            await gate.WaitAsync(ct).ConfigureAwait(false);
+            // Queuing takes the serial's current gate (putting this one back if it was dropped)
+            // under the lock its release takes, so no caller waits on a gate no longer listed.
+            Task entered;
+            lock (_locks)
+            {
+                gate = _locks.GetOrAdd(serialNumber, gate);
+                entered = gate.WaitAsync(ct);
+            }
+            await entered.ConfigureAwait(false);
             try
             {
                 _logger.LogInformation(
@@ -117,7 +125,9 @@ public class FirmwareUpdateHandler : IFirmwareUpdateHandler
                     "Firmware downloaded successfully. Notifying USB daemon via gRPC. Serial={serial}, LocalFile={file}",
                     serialNumber, localPath);
 
-                // Run inactivity watcher in the background so it cannot block the streaming loop below.
+                // Run inactivity watcher in the background so it cannot block the streaming loop below;
+                // its clock starts now, not before the wait for the gate and the download.
+                lastProgressAt = DateTimeOffset.UtcNow;
                 _ = Task.Run(async () =>
                 {
                     try
@@ -239,12 +249,15 @@ public class FirmwareUpdateHandler : IFirmwareUpdateHandler
                 {
                     // Cancelling first stops the background watcher before the lock is released.
                     inactivityCts.Cancel();
-                    gate.Release();
-                    // A count of 1 means no other caller holds the gate, so the entry is dropped
-                    // to keep the dictionary from growing with every serial seen.
-                    if (gate.CurrentCount == 1) 
+                    lock (_locks)
                     {
-                        _locks.TryRemove(serialNumber, out _);
+                        gate.Release();
+                        // A count of 1 means no other caller holds or waits on the gate, so the
+                        // entry is dropped to keep the dictionary from growing with every serial seen.
+                        if (gate.CurrentCount == 1)
+                        {
+                            _locks.TryRemove(serialNumber, out _);
+                        }
                     }
                 }
                 catch (Exception ex)
