@@ -265,6 +265,10 @@ public sealed class SettingsAgentTests : IClassFixture<SettingsRig>, IAsyncLifet
     }
 
     [Fact]
+    public async Task ACancelledDeviceListEndsAsCancelled() =>
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _rig.Services.GetRequiredService<IGrpcClient>().ListDevicesAsync(new CancellationToken(true)));
+
+    [Fact]
     public async Task TheComputeEngineIsSeededWithTheBiosByomStateAndACloudWriteTogglesIt()
     {
         File.WriteAllText(_rig.BiosFile, """{ "BYOM": true, "SupervisorPassword": "" }""");

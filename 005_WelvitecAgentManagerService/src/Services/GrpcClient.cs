@@ -68,7 +68,7 @@ public class GrpcClient : GrpcClientBase<UsbManagerService.UsbManagerServiceClie
             Logger.LogWarning(oce, "ListDevicesAsync operation canceled internally.");
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Logger.LogError(ex, "Unexpected failure in ListDevicesAsync.");
             throw new InvalidOperationException("Failed to list devices from gRPC server (unexpected).", ex);
