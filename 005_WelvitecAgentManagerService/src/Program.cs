@@ -227,10 +227,10 @@ namespace Welvitec.AgentManager.Service
                     // Upload requests may run up to 10 minutes before HttpClient cancels them.
                     client.Timeout = TimeSpan.FromMinutes(10);
                 });
-                // Adding a second plain transient registration for the concrete type can replace
-                // the typed client registration from AddHttpClient. In that case the 10-minute
-                // timeout may not apply to instances resolved through this interface.
-                builder.Services.AddTransient<IUploadEngLogsHandler, ComputeUploadEngLogsHandler>();
+                // Forwards the interface to the typed client registration, so resolving
+                // IUploadEngLogsHandler gets the HttpClient with the 10-minute timeout.
+                builder.Services.AddTransient<IUploadEngLogsHandler>(sp =>
+                    sp.GetRequiredService<ComputeUploadEngLogsHandler>());
                 builder.Services.Configure<EngLogsOptions>(options =>
                 {
                     builder.Configuration.GetSection("EngLogsOptions").Bind(options);
