@@ -52,11 +52,9 @@ namespace Welvitec.AgentManager.Service.Handlers
             // Get device type - prefer from gRPC response, fallback to context
             var deviceType = deviceInfoResponse.DeviceType ?? _deviceContext.DeviceType;
 
-            // The type slot keeps the context's DeviceType while the display name uses the
-            // gRPC-reported type, so the two can differ when the response carries its own type.
             return new DeviceData(
                 _deviceContext.GetEffectiveId(),
-                _deviceContext.DeviceType,
+                deviceType,
                 ModelNameHelper.FormatDisplayName(deviceType),
                 deviceInfoResponse.FirmwareVersion,
                 deviceInfoResponse.Serial);

@@ -224,14 +224,15 @@ namespace Welvitec.AgentManager.Service.Services
                 throw new ArgumentException("gRPC address is empty.", nameof(raw));
             }
 
+            raw = raw.Trim();
             if (!raw.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                 && !raw.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 // Addresses without a scheme default to plain HTTP, never HTTPS.
-                return "http://" + raw.Trim();
+                return "http://" + raw;
             }
 
-            return raw.Trim();
+            return raw;
         }
 
         protected void ThrowIfDisposed()
