@@ -14,7 +14,11 @@ public class CompositionTests
             ["COMPUTE"] = new FamilyConfig { Agents = { Agent("DISCOVERY"), Agent("MAINTENANCE", "REBOOT", "METRICS") } },
             ["VIDI"] = new FamilyConfig { IncludeRegistration = false, Agents = { Agent("MAINTENANCE", "REBOOT") } }
         },
-        Models = { ["UCC_C"] = new ModelConfig { Family = "compute", Agents = new() { Agent("SETTINGS") }, IncludeRegistration = false } }
+        Models =
+        {
+            ["UCC_C"] = new ModelConfig { Family = "compute", Agents = new() { Agent("SETTINGS") }, IncludeRegistration = false },
+            ["VIDI_CAM"] = new ModelConfig { IncludeRegistration = true }
+        }
     }));
 
     private static AgentDescriptor Agent(string type, params string[] handlers) => new() { Type = type, Handlers = handlers.ToList() };
@@ -32,8 +36,10 @@ public class CompositionTests
     [InlineData("COMPUTE", true, "DISCOVERY:;MAINTENANCE:REBOOT,METRICS")]
     [InlineData("vidi-50", false, "MAINTENANCE:REBOOT")]
     [InlineData("ucc-c", false, "SETTINGS:")]
+    [InlineData("vidi-cam", true, "MAINTENANCE:REBOOT")]
     [InlineData("tesira", true, "")]
-    public void DescriptorsComeFromTheFamilyUnlessTheModelOverridesThem(string rawType, bool includeRegistration, string agents)
+    [InlineData(null, true, "")]
+    public void DescriptorsComeFromTheFamilyUnlessTheModelOverridesThem(string? rawType, bool includeRegistration, string agents)
     {
         var (descriptors, include) = _provider.GetAgentDescriptors(rawType);
 

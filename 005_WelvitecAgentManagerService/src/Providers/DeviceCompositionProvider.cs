@@ -80,8 +80,8 @@ namespace Welvitec.AgentManager.Service.Providers
         {
             var family = ResolveDeviceFamily(rawDeviceType);
             // Normalized again here because the Models lookup below uses the normalised key, not
-            // the family.
-            var normalized = Normalize(rawDeviceType);
+            // the family; a null type, which ResolveDeviceFamily accepts, normalises to "".
+            var normalized = Normalize(rawDeviceType ?? string.Empty);
 
             if (!_options.Families.TryGetValue(family, out var cfg))
             {
@@ -103,7 +103,7 @@ namespace Welvitec.AgentManager.Service.Providers
             var includeRegistration = cfg.IncludeRegistration ?? true;
 
             // Apply model-specific overrides if they exist
-            if (_options.Models.TryGetValue(normalized, out var modelConfig) && modelConfig.Agents != null)
+            if (_options.Models.TryGetValue(normalized, out var modelConfig))
             {
                 // Model-specific agents completely override family agents
                 if (modelConfig.Agents != null)
