@@ -2,6 +2,7 @@ using Biampworkplace.Device.Common.V1;
 using Google.Protobuf;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using Welvitec.AgentManager.Service.Engine.Services;
 using Welvitec.AgentManager.Service.Handlers;
 using Welvitec.AgentManager.Service.Helpers;
 using Welvitec.AgentManager.Service.Models;
@@ -39,6 +40,33 @@ public class RegistrationRuleTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "ephemeral_id.txt"), " ");
         var replaced = Discovery("SN-1").GetOrCreateEphemeralId();
         Assert.True(Guid.TryParse(replaced, out _) && replaced != compute);
+    }
+
+    [Fact]
+    public void APeripheralFolderIsCreatedUnderTheNameItsDataIsLookedUpBy()
+    {
+        _options.Value.EnsurePeripheralDirectory("CAM/2");
+
+        Assert.True(Directory.Exists(_options.Value.GetDeviceDataDirectory("CAM/2", true)));
+    }
+
+    [Fact]
+    public void EngineAndRouteIdsStayOnePairWhenTheyCannotBeSaved()
+    {
+        var serial = "UNSAVED-" + Guid.NewGuid().ToString("N");
+        var blocker = OptionsHelper.GetPeripheralDataDirectory(serial);
+        Directory.CreateDirectory(OptionsHelper.PeripheralsDirectoryPath);
+        File.WriteAllText(blocker, "a file where the device's folder goes");
+        try
+        {
+            var ids = new EngineIdentifierService(NullLogger<EngineIdentifierService>.Instance);
+            Assert.Equal(ids.GetOrCreateEngineId(serial, true), ids.GetOrCreateEngineId(serial, true));
+            Assert.Equal(ids.GetOrCreateRouteId(serial, true), ids.GetOrCreateRouteId(serial, true));
+        }
+        finally
+        {
+            File.Delete(blocker);
+        }
     }
 
     [Fact]
@@ -94,6 +122,25 @@ public class RegistrationRuleTests : IDisposable
             File.Delete(Path.Combine(peripheral, "credentials.creds"));
             await AgentManagerRun.Until(() => { lock (events) return events.Contains("-CAM-1"); }, 5);
             Assert.Equal(["+CAM-1", "+cloud-c", "-CAM-1"], events.Order(StringComparer.Ordinal));
+        }
+        finally
+        {
+            await watcher.StopAsync(default);
+        }
+    }
+
+    [Fact]
+    public async Task AConfiguredIdFileNameAlsoNamesTheComputeDevice()
+    {
+        _options.Value.RequiredFiles = ["BWPIDS.TXT", .. RegistrationFileNames.RequiredFiles.Skip(1)];
+        foreach (var name in _options.Value.RequiredFiles)
+            File.WriteAllText(Path.Combine(_dir, name), name == "BWPIDS.TXT" ? "cloud-c\norg-1\n" : "x");
+        var watcher = new RegistrationWatcher(NullLogger<RegistrationWatcher>.Instance, _options);
+        await watcher.StartAsync(default);
+        try
+        {
+            using var provider = new RegistrationDataProvider(NullLogger<RegistrationDataProvider>.Instance, watcher, _options);
+            await AgentManagerRun.Until(() => watcher.IsRegistered("cloud-c") && provider.Current?.OrgId == "org-1", 5);
         }
         finally
         {

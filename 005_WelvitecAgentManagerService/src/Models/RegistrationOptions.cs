@@ -181,10 +181,9 @@ namespace Welvitec.AgentManager.Service.Models
         /// <returns>True if this is a peripheral, false otherwise</returns>
         public bool IsPeripheralDevice(string deviceId)
         {
-            // Check if peripheral-specific directory exists
-            var peripheralDir = Path.Combine(DataDirectory, PeripheralsDirectory, deviceId);
-            // Uses the raw, unsanitized id, so an id containing invalid characters can differ from
-            // the directory GetDeviceDataDirectory builds for it.
+            // Check if peripheral-specific directory exists, under the sanitized id that
+            // GetDeviceDataDirectory and EnsurePeripheralDirectory use.
+            var peripheralDir = Path.Combine(DataDirectory, PeripheralsDirectory, SanitizeForPath(deviceId));
             return Directory.Exists(peripheralDir);
         }
 
@@ -200,8 +199,8 @@ namespace Welvitec.AgentManager.Service.Models
 
             try
             {
-                // Path is built from the unsanitized id, unlike GetDeviceDataDirectory.
-                var peripheralDir = Path.Combine(DataDirectory, PeripheralsDirectory, deviceId);
+                // Path is built from the sanitized id, like GetDeviceDataDirectory.
+                var peripheralDir = Path.Combine(DataDirectory, PeripheralsDirectory, SanitizeForPath(deviceId));
 
                 if (!Directory.Exists(peripheralDir))
                 {

@@ -115,8 +115,7 @@ namespace Welvitec.AgentManager.Service.Providers
         {
             try
             {
-                // The file name comes from options, while GetComputeDeviceId always reads
-                // "bwpids.txt"; the two can name different files.
+                // The file name comes from options, as in GetComputeDeviceId.
                 var bwpidsPath = Path.Combine(_options.DataDirectory, _options.BWPIDFile ?? string.Empty);
 
                 // A missing or unreadable file keeps the previous _current instead of clearing it.
@@ -179,17 +178,16 @@ namespace Welvitec.AgentManager.Service.Providers
         {
             try
             {
-                // First try to get the 'official' compute device ID from bwpids.txt, using standard filename
-                var bwpidsPath = Path.Combine(_options.DataDirectory, "bwpids.txt");
+                // First try to get the 'official' compute device ID from the configured bwpids file
+                var bwpidsPath = Path.Combine(_options.DataDirectory, _options.BWPIDFile ?? RegistrationFileNames.BwpIds);
                 if (File.Exists(bwpidsPath))
                 {
                     var lines = Helpers.RegistrationFileHelper.ReadLinesWithRetry(bwpidsPath, _logger, nameof(GetComputeDeviceId));
 
-                    // Unlike LoadRegistrationData, only the first raw line is read, so a blank
-                    // first line falls through to the host name.
+                    // As in LoadRegistrationData, the first non-blank line is the device id.
                     if (lines != null && lines.Length >= 1)
                     {
-                        var deviceId = lines[0].Trim();
+                        var deviceId = lines.Select(l => l.Trim()).FirstOrDefault(l => !string.IsNullOrEmpty(l)) ?? string.Empty;
                         if (!string.IsNullOrEmpty(deviceId))
                         {
                             _logger.LogDebug("Compute device ID resolved from bwpids.txt: {deviceId}", deviceId);

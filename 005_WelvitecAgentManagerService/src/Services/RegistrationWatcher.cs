@@ -20,6 +20,8 @@ public class RegistrationWatcher : BackgroundService
     private readonly object _sync = new object();
     private readonly Dictionary<string, bool> _deviceRegistrationStates = new Dictionary<string, bool>();
     private readonly HashSet<string> _knownPeripheralIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _latestCheck = new Dictionary<string, int>();
+    private int _checkCount;
 
     private CancellationTokenSource? _shutdownCts;
 
@@ -291,10 +293,18 @@ public class RegistrationWatcher : BackgroundService
         }
 
         // The files are validated outside the lock, because reading them can retry and take time.
+        int check;
+        lock (_sync)
+        {
+            _latestCheck[deviceId] = check = ++_checkCount;
+        }
         var isNowRegistered = ValidateRegistrationFiles(deviceId, peripheralFlag);
 
         lock (_sync)
         {
+            // A check of this device that started later decides its state, not this older one.
+            if (_latestCheck.TryGetValue(deviceId, out var latest) && latest != check) return;
+
             // A device never seen before reads as false here, so its first valid check counts as a
             // transition and raises Registered.
             _deviceRegistrationStates.TryGetValue(deviceId, out var previouslyRegistered);
@@ -481,19 +491,19 @@ public class RegistrationWatcher : BackgroundService
     /// </summary>
     private string? GetComputeDeviceId()
     {
-        // The order is: the first non-blank line of bwpids.txt in DataDirectory, then any
+        // The order is: the first non-blank line of the bwpids file in DataDirectory, then any
         // registered device not known as a peripheral, then the host name. A non-null ID is always
         // returned.
         try
         {
-            var bwPath = Path.Combine(_options.DataDirectory, "bwpids.txt");
+            var bwPath = Path.Combine(_options.DataDirectory, _options.BWPIDFile ?? RegistrationFileNames.BwpIds);
             if (File.Exists(bwPath))
             {
                 // Use retry logic for concurrent access safety
                 var lines = RegistrationFileHelper.ReadLinesWithRetry(bwPath, _logger, "COMPUTE");
                 if (lines != null && lines.Length >= 1)
                 {
-                    var first = lines[0].Trim();
+                    var first = lines.Select(l => l.Trim()).FirstOrDefault(l => !string.IsNullOrEmpty(l)) ?? string.Empty;
                     if (!string.IsNullOrEmpty(first))
                     {
                         _logger.LogDebug("Compute device ID resolved from bwpids.txt: {deviceId}", first);

@@ -1,6 +1,7 @@
 using Welvitec.AgentManager.Service.Engine.Interfaces;
 using Welvitec.AgentManager.Service.Helpers;
 using Microsoft.Extensions.Logging;
+using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace Welvitec.AgentManager.Service.Engine.Services;
@@ -20,6 +21,8 @@ public class EngineIdentifierService : IEngineIdentifierService
 
     private readonly ILogger<EngineIdentifierService> _logger;
     private const string IdentifiersFileName = "engine_identifiers.json";
+    // Ids that could not be written, by file path, so later calls in this run get the same pair.
+    private readonly ConcurrentDictionary<string, EngineIdentifiers> _unsaved = new();
 
 
     /// <summary>
@@ -55,6 +58,10 @@ public class EngineIdentifierService : IEngineIdentifierService
             ? OptionsHelper.GetPeripheralPersistenceDirectory(serialNumber)
             : OptionsHelper.GetComputePersistenceDirectory();
         var filePath = Path.Combine(directory, IdentifiersFileName);
+        if (_unsaved.TryGetValue(filePath, out var kept))
+        {
+            return kept;
+        }
 
         // Unreadable or malformed files fall through to regeneration, so both ids change together
         // and any stored ids are lost.
@@ -108,9 +115,10 @@ public class EngineIdentifierService : IEngineIdentifierService
         }
         catch (Exception ex)
         {
-            // If the write fails, every call generates new ids, so the engine and route ids can
-            // differ between components of the same device.
+            // If the write fails, the pair is kept in memory, so the engine and route ids stay
+            // the same for every component of the device in this run.
             _logger.LogError(ex, "Failed to persist engine identifiers for {Serial}", serialNumber);
+            _unsaved[filePath] = newIdentifiers;
             // Continue anyway - identifiers will be regenerated on restart if not persisted
         }
 
