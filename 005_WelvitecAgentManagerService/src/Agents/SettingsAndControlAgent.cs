@@ -382,7 +382,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
         foreach (var matchedSetting in matchedSettings)
         {
             var settingsDictionary = BuildSettingsDictionary(matchedSetting.Definition.Name, matchedSetting.Value);
-            // MergeDictionaries returns a fresh dictionary that uses the default ordinal comparer.
+            // MergeDictionaries returns a fresh dictionary with the comparer of mergedSettings.
             // Its entries are copied back into mergedSettings so the caller's instance, with its
             // OrdinalIgnoreCase comparer, stays the one being filled.
             var mergedDictionary = (Dictionary<string, object?>)MergeDictionaries(mergedSettings, settingsDictionary)!;
@@ -453,9 +453,9 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
             return source;
         }
 
-        // The copy gets the default comparer, not the target's comparer, so keys that differ only
-        // in case are treated as distinct inside the merged result.
-        var mergedDictionary = new Dictionary<string, object?>(targetDictionary);
+        // The copy keeps the target's comparer, so a section that differs only in case from one
+        // already there is merged into it rather than replacing it later.
+        var mergedDictionary = new Dictionary<string, object?>(targetDictionary, targetDictionary.Comparer);
 
         foreach (var kvp in sourceDictionary)
         {

@@ -284,8 +284,8 @@ namespace Welvitec.AgentManager.Service.Engine
             }
 
             var natsConfig = BwpDeviceEngineInterop.bwp_deveng_nats_config_default();
-            // Each successful call stores fresh strings in these fields without freeing earlier
-            // ones; FreeNatsMemory releases only the latest pair.
+            // A reconnect first frees the strings of the previous call.
+            FreeNatsMemory();
             _natsUrlPtr = Marshal.StringToHGlobalAnsi(_config.NatsUrl);
             // An empty or null connection name is passed as a null pointer, leaving the native
             // default in place.

@@ -28,12 +28,8 @@ namespace Welvitec.AgentManager.Service.Models
         /// </summary>
         [Required]
         public int RestartDelaySeconds {get; set;} = 5;
-        /// <summary>
-        /// Note the default names: the stdout setting points at a file ending in err.log and the
-        /// stderr setting at out.log.
-        /// </summary>
-        public string? StdOutLogFile {get; set;} = @"NATSServerLogs\NatsRelayService.err.log";
-        public string? StdErrLogFile {get; set;} = @"NATSServerLogs\NatsRelayService.out.log";
+        public string? StdOutLogFile {get; set;} = @"NATSServerLogs\NatsRelayService.out.log";
+        public string? StdErrLogFile {get; set;} = @"NATSServerLogs\NatsRelayService.err.log";
         
     }
 }

@@ -189,12 +189,12 @@ public abstract class SettingComponentBase : ISettingComponent, IDisposable
             _callbacksPtr,
             out _componentHandle);
 
-        // On failure the GC handle stays allocated and Dispose is never reached, so this instance
-        // remains pinned.
+        // On failure Dispose is never reached, so the GC handle is freed here.
         if (result != 0)
         {
             // Cleanup on failure
             FreeAllocatedMemory();
+            _gcHandle.Free();
             
             // The handle is still zero here, so NotifyCurrentValue would return early on this
             // instance.
