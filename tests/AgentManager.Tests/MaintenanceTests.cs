@@ -80,7 +80,7 @@ public sealed class MaintenanceRig : IAsyncLifetime
     }
 
     /// <summary>
-    /// A command as the cloud sends it; the reply's payload (empty for a busy refusal). It follows
+    /// A command as the cloud sends it; the reply's payload ("BUSY: " and why for a busy refusal). It follows
     /// the previous command's end by a moment, as a device's busy state clears when its handler returns.
     /// </summary>
     public async Task<byte[]> CommandAsync(string deviceId, string command, IMessage? request)
@@ -165,8 +165,8 @@ public class MaintenanceTests : IClassFixture<MaintenanceRig>
         File.WriteAllBytes(Path.Combine(_rig.Blobs, "busy-fw.pfa"), RandomBytes(100));
         Assert.NotEmpty(await _rig.CommandAsync("cloud-cam", "common.reboot", null));
 
-        Assert.Empty(await _rig.CommandAsync("cloud-cam", "common.unregister", new UnregisterRequest()));
-        Assert.Empty(await _rig.CommandAsync("cloud-cam", "common.update_fw", new UpdateFwRequest { FileLocation = _rig.BlobUrl + "/busy-fw.pfa" }));
+        Assert.StartsWith("BUSY: ", System.Text.Encoding.UTF8.GetString(await _rig.CommandAsync("cloud-cam", "common.unregister", new UnregisterRequest())));
+        Assert.StartsWith("BUSY: ", System.Text.Encoding.UTF8.GetString(await _rig.CommandAsync("cloud-cam", "common.update_fw", new UpdateFwRequest { FileLocation = _rig.BlobUrl + "/busy-fw.pfa" })));
         Assert.True(File.Exists(Path.Combine(_rig.Run.Data, "Peripherals/CAM-1/bwpids.txt")));
         await AgentManagerRun.Until(() => MaintenanceRig.Lines(_rig.CommandsLog, since).Count > 0);
         await Task.Delay(1000);

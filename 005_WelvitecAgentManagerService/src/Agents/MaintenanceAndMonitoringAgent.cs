@@ -584,6 +584,7 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
             {
                 _logger.LogWarning("Firmware update command DROPPED for device {Serial} (Id={Id}): device is currently busy.",
                     serialNumber, Id);
+                await GetNatsRelayClient().SendBusyRejectionReplyAsync(replyTo, "Device became busy between gate check and lock acquisition.", _logger, token, "FirmwareUpdate", requestHeaders).ConfigureAwait(false);
                 return;
             }
             busyAcquired = true;

@@ -2,6 +2,7 @@ using NATS.Client.Core;
 using Welvitec.AgentManager.Service.Contracts;
 using Microsoft.Extensions.Logging;
 using System;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -84,9 +85,9 @@ namespace Welvitec.AgentManager.Service.Messaging
             var context = string.IsNullOrWhiteSpace(logContext) ? string.Empty : $"[{logContext}] ";
             logger.LogWarning("{Context}Command rejected — device busy. Reason: {Reason}. ReplyTo={ReplyTo}",
                 context, rejectionReason, replyTo ?? "<none>");
-            // No payload is passed, so the busy reply goes out as an empty message; the reason
-            // appears only in the log.
-            await client.SendCommandReplyAsync(replyTo, logger, ct, logContext: logContext, headers: headers).ConfigureAwait(false);
+            // The reply carries "BUSY: " and the reason, so the requester can tell it from the
+            // empty acknowledgement of an accepted command.
+            await client.SendCommandReplyAsync(replyTo, logger, ct, Encoding.UTF8.GetBytes($"BUSY: {rejectionReason}"), logContext, headers).ConfigureAwait(false);
         }
     }
 }
