@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using Biampworkplace.Device.Common.V1;
 using Google.Protobuf;
 using Makaretu.Dns;
+using Microsoft.Extensions.Logging;
 using NATS.Client.Core;
 using Welvitec.AgentManager.Service.Helpers;
+using Welvitec.AgentManager.Service.Messaging;
 using Welvitec.AgentManager.Service.Models;
 
 namespace AgentManager.Tests;
@@ -127,6 +130,39 @@ public class ServiceJobTests : IClassFixture<ServiceFixture>
         await AgentManagerRun.Until(() => DateTime.UtcNow > deleted.AddSeconds(3) && !_service.Published(metrics, DateTime.UtcNow.AddSeconds(-2.5)));
         Assert.Contains(await _service.DiscoverAsync(), r => (string)r["Serial"]! == "MIC-1" && r["WorkplaceInformation"] == null);
         await WriteFilesAndSeeItRegisteredAsync();
+    }
+
+    [Fact]
+    public async Task ANatsClientThatConnectsRunsOneConnectionMonitor()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var server = System.Diagnostics.Process.Start("nats-server", ["-a", "127.0.0.1", "-p", $"{port}"]);
+        var log = new LogLines();
+        try
+        {
+            var client = new NatsClientManager(Microsoft.Extensions.Options.Options.Create(new NatsOptions { NatsUrl = $"nats://127.0.0.1:{port}", ConnectionRetryCount = 5 }), log);
+            await client.ConnectAsync();
+            await client.DisposeAsync();
+            await Task.Delay(2500);
+        }
+        finally
+        {
+            server.Kill();
+        }
+
+        Assert.Single(log.Lines, l => l.StartsWith("Connection monitor stopped"));
+    }
+
+    private sealed class LogLines : ILogger<NatsClientManager>
+    {
+        public ConcurrentQueue<string> Lines { get; } = new();
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+            Lines.Enqueue(formatter(state, exception));
     }
 
     private async Task<byte[]> RequestAsync(string subject, byte[] data) =>

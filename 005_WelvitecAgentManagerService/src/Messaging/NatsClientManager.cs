@@ -42,7 +42,7 @@ namespace Welvitec.AgentManager.Service.Messaging {
 
         public async Task ConnectAsync(CancellationToken ct = default) {
             // Returns early only when the current connection is Open. In any other state, a new
-            // NatsConnection replaces the previous reference.
+            // NatsConnection replaces the previous one, which is disposed.
             if (_connection != null && _connection.ConnectionState == NatsConnectionState.Open) {
                 _logger.LogInformation("NATS connection already established.");
                 return;
@@ -52,6 +52,9 @@ namespace Welvitec.AgentManager.Service.Messaging {
                 Url = _options.NatsUrl
             };
 
+            if (_connection != null) {
+                await _connection.DisposeAsync();
+            }
             _connection = new NatsConnection(opts);
             int retryCount = 0;
             // A count of zero or less skips the loop entirely. The method then returns without
@@ -113,8 +116,11 @@ namespace Welvitec.AgentManager.Service.Messaging {
                     delayMilliseconds = Math.Min(delayMilliseconds * 2, 5000);
                 }
                 finally {
-                    // Start monitoring connection even if initial connection fails
-                    _ = MonitorConnectionAsync();
+                    // Start monitoring connection even if initial connection fails; once, after the
+                    // last attempt, as a success has started it above
+                    if (retryCount >= maxRetries) {
+                        _ = MonitorConnectionAsync();
+                    }
                 }
             }
         }
@@ -622,6 +628,8 @@ namespace Welvitec.AgentManager.Service.Messaging {
             // a second and reconnects when the state is not Open.
             int consecutiveFailures = 0;
             int backoffDelayMs = 1000;
+            // Whether this client has been connected before, so a later success is a reconnection.
+            var everConnected = _isConnected;
             
             while (!_disposed) {
                 // Reads the field on every pass, so it follows whichever connection ConnectAsync
@@ -645,19 +653,20 @@ namespace Welvitec.AgentManager.Service.Messaging {
                         
                         await _connection.ConnectAsync();
                         
-                        // The branch below picks Reconnected or Connected from _isConnected as it
-                        // stands just before this success.
-                        var wasConnected = _isConnected;
-                        _isConnected = true;
+                        // The branch below picks Reconnected or Connected from whether this client
+                        // had been connected before this success.
+                        var wasConnected = everConnected;
+                        everConnected = true;
                         consecutiveFailures = 0;
                         backoffDelayMs = 1000; // Reset backoff on success
                         
                         if (wasConnected) {
-                            // This was a reconnection
+                            // This was a reconnection; OnNatsReconnected sets _isConnected
                             OnNatsReconnected();
                             _logger.LogInformation("NATS reconnection successful to {Url}", _options.NatsUrl);
                         } else {
                             // This was initial connection via monitor loop (if connection was lost during ConnectAsync)
+                            _isConnected = true;
                             Connected?.Invoke(this, EventArgs.Empty);
                             _logger.LogInformation("NATS connection established to {Url} (via monitor)", _options.NatsUrl);
                         }

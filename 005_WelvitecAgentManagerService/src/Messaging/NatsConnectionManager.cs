@@ -339,19 +339,11 @@ public class NatsConnectionManager : IAsyncDisposable
 
         var disconnectTasks = new List<Task>();
 
-        // Only clients that are connected right now are disposed; a client that is down at this
-        // moment is left undisposed.
-        if (_natsInfoClient.IsConnected)
-        {
-            // Task.Run lets both disposals proceed in parallel, so one slow server does not hold
-            // up the other.
-            disconnectTasks.Add(Task.Run(() => _natsInfoClient.DisposeAsync().AsTask()));
-        }
-
-        if (_natsRelayClient.IsConnected)
-        {
-            disconnectTasks.Add(Task.Run(() => _natsRelayClient.DisposeAsync().AsTask()));
-        }
+        // Both clients are disposed, connected or not, so one that is down at this moment does not
+        // keep reconnecting. Task.Run lets both disposals proceed in parallel, so one slow server
+        // does not hold up the other.
+        disconnectTasks.Add(Task.Run(() => _natsInfoClient.DisposeAsync().AsTask()));
+        disconnectTasks.Add(Task.Run(() => _natsRelayClient.DisposeAsync().AsTask()));
 
         if (disconnectTasks.Any())
         {
