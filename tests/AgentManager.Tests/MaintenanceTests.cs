@@ -174,6 +174,23 @@ public class MaintenanceTests : IClassFixture<MaintenanceRig>
     }
 
     [Fact]
+    public async Task AfterTheRelayRestartsTheServiceReconnectsAndAnswersDiscoveryAgain()
+    {
+        const string established = "All subscriptions established for MaintenanceAndMonitoringAgent";
+        var before = _rig.Run.Output.Split(established).Length;
+
+        // The relay stand-in ends with its relay server; the service starts it again.
+        static bool StartedBy(int pid, int ancestor) => pid == ancestor || pid > 1 && StartedBy(int.Parse(File.ReadAllText($"/proc/{pid}/stat").Split(") ")[1].Split(' ')[1]), ancestor);
+        Process.GetProcessesByName("nats-server").Single(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains("4224") && StartedBy(p.Id, _rig.Run.Process.Id)).Kill();
+
+        await AgentManagerRun.Until(() => _rig.Run.Output.Split(established).Length >= before + 2, 60);
+        Assert.Contains("Operations NATS server reconnected (4224).", _rig.Run.Output);
+        await using var info = new NatsConnection(new NatsOpts { Url = "nats://127.0.0.1:4222" });
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); !(await AgentManagerRun.DiscoverAsync(info)).Any(r => (string?)r["Serial"] == "00000000"); )
+            Assert.True(DateTime.UtcNow < deadline, "the compute not back in discovery in time");
+    }
+
+    [Fact]
     public async Task APeripheralFirmwareUpdateDownloadsTheArchiveStagesItForTheSerialAndRunsToCompletion()
     {
         var since = DateTime.UtcNow;

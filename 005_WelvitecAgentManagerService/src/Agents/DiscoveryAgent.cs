@@ -230,7 +230,9 @@ public class DiscoveryAgent : BaseAgent, IDiscoveryAgent
             // Increment generation to invalidate any in-flight subscription setup
             Interlocked.Increment(ref _connectionGeneration);
             
-            // Clear the subscription reference - it's now bound to a dead connection
+            // Clear the subscription reference - it's now bound to a dead connection. Removing the
+            // device's entries from the info client lets the reconnect subscribe again.
+            await _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).ConfigureAwait(false);
             await DisposeSubscriptionSafelyAsync(_discoverySubscription, "discovery").ConfigureAwait(false);
             _discoverySubscription = null;
         }
@@ -302,6 +304,12 @@ public class DiscoveryAgent : BaseAgent, IDiscoveryAgent
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to subscribe to discovery subject for DiscoveryAgent SerialNumber={serial}", SerialNumber);
+            // No connect event follows while the info client stays connected, so the subscription
+            // is tried again after a moment.
+            if (_natsInfoClient.IsConnected)
+            {
+                _ = Task.Run(async () => { await Task.Delay(1000, ct); await EstablishDiscoverySubscriptionAsync(ct); });
+            }
         }
         finally
         {
@@ -383,12 +391,21 @@ public class DiscoveryAgent : BaseAgent, IDiscoveryAgent
         _connectionManager.NatsInfoReconnected -= OnInfoServerReconnectedHandler;
         _connectionManager.NatsInfoDisconnected -= OnInfoServerDisconnectedHandler;
 
-        // Disposed synchronously and without taking _subscriptionLock, because OnStopping cannot
-        // await. Removing the device's entries from the info client lets a later agent subscribe.
+        // Disposed synchronously under _subscriptionLock, so a subscribe in progress ends before it
+        // and none follows. Removing the device's entries from the info client lets a later agent
+        // subscribe.
+        try
+        {
+            _subscriptionLock.Wait();
+        }
+        catch (ObjectDisposedException)
+        {
+            // A second stop (dispose stops again) finds the lock disposed by the first.
+        }
         _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).GetAwaiter().GetResult();
         _discoverySubscription?.Dispose();
         _discoverySubscription = null;
-        // After this, any event handler still running that reaches the lock throws
+        // Disposed while held: any event handler that reaches the lock later throws
         // ObjectDisposedException, which its catch block logs.
         _subscriptionLock.Dispose();
     }

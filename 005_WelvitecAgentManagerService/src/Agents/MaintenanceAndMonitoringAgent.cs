@@ -322,6 +322,11 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
                 // the connection loss and dispose their subscription rather than hold a ref.
                 Interlocked.Increment(ref _connectionGeneration);
 
+                // Back up again: the reconnect's setup pass has replaced the subscriptions or will
+                // replace them, so these are not the dead ones.
+                if (GetNatsRelayClient().IsConnected)
+                    return;
+
                 // Dispose subscriptions (server has already dropped them), but leave agent running.
                 await DisposeSubscriptionsSafelyAsync().ConfigureAwait(false);
 
@@ -411,6 +416,17 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
         _stopped = true;
 
         _registrationWatcher.ConfigFileChanged -= OnConfigFileChangedHandler;
+
+        // Waits for a setup pass or cleanup in progress, so none subscribes after the unsubscribe
+        // below or releases the lock after it is disposed. The lock is then kept until disposal.
+        try
+        {
+            _subscriptionLock.Wait();
+        }
+        catch (ObjectDisposedException)
+        {
+            // A second stop (dispose stops again) finds the lock disposed by the first.
+        }
 
         // Block until all subscriptions are unsubscribed from NATS before letting
         // the agent dispose itself.

@@ -308,7 +308,9 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
             // Increment generation to detect connection changes
             Interlocked.Increment(ref _connectionGeneration);
 
-            // Dispose operations subscriptions
+            // Dispose operations subscriptions, removing the device's entries from the info client
+            // so the reconnect can subscribe again
+            await _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).ConfigureAwait(false);
             await DisposeSubscriptionSafelyAsync(_ephemeralPublicKeySubscription, "ephemeralPublicKey").ConfigureAwait(false);
             _ephemeralPublicKeySubscription = null;
 
@@ -447,6 +449,16 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
         _connectionManager.NatsRelayReconnected -= OnRelayServerReconnectedHandler;
         _connectionManager.NatsRelayDisconnected -= OnRelayServerDisconnectedHandler;
         
+        // Waits for a subscription pass in progress, so none stores a subscription after this
+        // teardown or releases the lock after it is disposed
+        try
+        {
+            _subscriptionLock.Wait();
+        }
+        catch (ObjectDisposedException)
+        {
+            // A second stop (dispose stops again) finds the lock disposed by the first.
+        }
         // Dispose ephemeral subscriptions, removing them from the info client so a later agent can subscribe
         _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).GetAwaiter().GetResult();
         _ephemeralPublicKeySubscription?.Dispose();
