@@ -12,5 +12,7 @@ function Set-Byom([bool]$on) {
         exit 1
     }
     $state.BYOM = $on
-    $state | ConvertTo-Json | Set-Content -LiteralPath $stateFile
+    # Written beside the file and moved over it, so a reader never sees it half written.
+    $state | ConvertTo-Json | Set-Content -LiteralPath "$stateFile.tmp"
+    Move-Item -Force -LiteralPath "$stateFile.tmp" -Destination $stateFile
 }
