@@ -390,8 +390,6 @@ namespace DaltaBex
                 // the application directory unlocked while the update runs. The copy's folder is
                 // created new with a unique name for each launch, so no one else can have made it
                 // or put a file in it beforehand.
-                var tempUpdaterDir = Path.GetDirectoryName(tempUpdaterPath);
-                if (tempUpdaterDir != null) Directory.CreateDirectory(tempUpdaterDir);
                 
                 _logger.LogInformation($"[UpdateManager] Copying updater to temp location: {tempUpdaterPath}");
                 File.Copy(_updaterPath, tempUpdaterPath, overwrite: true);

@@ -99,6 +99,9 @@ namespace Welvitec.AgentManager.Service.Messaging {
                             "Failed to connect to NATS server at {Url} after {MaxRetries} attempts. Ensure that workplace_nats_relay-windows.exe process is running.",
                             _options.NatsUrl, maxRetries);
                         
+                        // Start monitoring connection even if initial connection fails
+                        _ = MonitorConnectionAsync();
+                        
                         throw new InvalidOperationException(
                             $"Failed to connect to NATS server at {_options.NatsUrl} after {maxRetries} attempts. " +
                             $"Ensure that workplace_nats_relay-windows.exe process is running.", ex);
@@ -114,13 +117,6 @@ namespace Welvitec.AgentManager.Service.Messaging {
                     
                     // Exponential backoff with cap
                     delayMilliseconds = Math.Min(delayMilliseconds * 2, 5000);
-                }
-                finally {
-                    // Start monitoring connection even if initial connection fails; once, after the
-                    // last attempt, as a success has started it above
-                    if (retryCount >= maxRetries) {
-                        _ = MonitorConnectionAsync();
-                    }
                 }
             }
         }

@@ -345,10 +345,7 @@ public class NatsConnectionManager : IAsyncDisposable
         disconnectTasks.Add(Task.Run(() => _natsInfoClient.DisposeAsync().AsTask()));
         disconnectTasks.Add(Task.Run(() => _natsRelayClient.DisposeAsync().AsTask()));
 
-        if (disconnectTasks.Any())
-        {
-            await Task.WhenAll(disconnectTasks).ConfigureAwait(false);
-        }
+        await Task.WhenAll(disconnectTasks).ConfigureAwait(false);
 
         _logger.LogInformation("Disconnected from NATS servers.");
     }
