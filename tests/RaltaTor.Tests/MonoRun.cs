@@ -19,7 +19,7 @@ public sealed class MonoRun : IDisposable
     public MonoRun()
     {
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!;
-        var built = Path.Combine(config.FullName, "../../../../001_RennoNix/bin", config.Name, "net48");
+        var built = Path.Combine(config.FullName, "../../../../RennoNix/bin", config.Name, "net48");
         foreach (var f in Directory.GetFiles(built))
             File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
         Directory.CreateDirectory(LogDir);
