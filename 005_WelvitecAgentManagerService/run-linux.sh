@@ -21,4 +21,4 @@ dotnet "$here/../stubs/DeviceServices/bin/Debug/net10.0/DeviceServices.dll" &
 trap "kill $!" EXIT
 cd "$here/bin/Debug/net10.0"
 # The compute firmware version is the version of the service manager (004) built beside it.
-dotnet WelvitecAgentManagerService.dll --RelayServerConfig:DaltaBexExePath="$here/../004_DaltaBex/bin/Debug/net10.0/DaltaBex.dll" "$@"
+dotnet WelvitecAgentManagerService.dll --RelayServerConfig:DaltaBexExePath="$here/../DaltaBex/bin/Debug/net10.0/DaltaBex.dll" "$@"
