@@ -1,5 +1,5 @@
 /* Stand-in for the native device engine bwpdeviceengine-1.2.0 (the bwp_deveng_* C API that
- * 005_WelvitecAgentManagerService loads through DllImport, see its Engine/Interop). It keeps the
+ * WelvitecAgentManagerService loads through DllImport, see its Engine/Interop). It keeps the
  * entities and value components it is given and talks to the cloud side over NATS, through the
  * connection made by bwp_deveng_nats_client_connect (<dev> = Config.device_id, <key> = a value
  * component's application key):

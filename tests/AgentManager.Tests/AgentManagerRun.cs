@@ -8,7 +8,7 @@ using NATS.Client.Core;
 namespace AgentManager.Tests;
 
 /// <summary>
-/// The built service started as the README starts it (005_WelvitecAgentManagerService/run-linux.sh, which
+/// The built service started as the README starts it (WelvitecAgentManagerService/run-linux.sh, which
 /// stays in the tests' lo-only namespace), in a mount and PID namespace of its own where a fresh
 /// folder stands for /usr/share/Welvitec (the service's data root on Linux), with two peripherals
 /// in the device stand-in's data file.
@@ -39,7 +39,7 @@ public sealed class AgentManagerRun : IAsyncDisposable
         prepareData(Data);
         var start = new ProcessStartInfo("unshare", ["--mount", "--pid", "--fork", "--mount-proc", "bash", "-c",
             "mount --bind \"$0\" /usr/share/Welvitec && exec bash \"$@\"", Root,
-            Path.Combine(Repo, "005_WelvitecAgentManagerService/run-linux.sh"), .. args])
+            Path.Combine(Repo, "WelvitecAgentManagerService/run-linux.sh"), .. args])
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
