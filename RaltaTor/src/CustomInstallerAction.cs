@@ -33,12 +33,12 @@ namespace RaltaTor
 
             try
             {
-                bool isAlreadyRunning;
+                bool createdNew;
                 // The mutex is created with initial ownership under the shared identifier, and the
                 // out flag is true only when this call created it.
-                Mutex mutex = new Mutex(true, GeneralConstants.UniqueIdentifier, out isAlreadyRunning);
+                Mutex mutex = new Mutex(true, GeneralConstants.UniqueIdentifier, out createdNew);
                 // instance already running. kill it and run this one.
-                if (!isAlreadyRunning)
+                if (!createdNew)
                 {
                     try
                     {
@@ -55,7 +55,7 @@ namespace RaltaTor
                 }
                 // The installer only checks the mutex; holding it would make DalviVel started
                 // meanwhile take itself for a second instance.
-                if (isAlreadyRunning)
+                if (createdNew)
                     mutex.ReleaseMutex();
                 mutex.Dispose();
 

@@ -13,7 +13,7 @@ namespace RaltaTor
         #region FIELDS
 
         private static StreamWriter _log = null;
-        private static StreamWriter _logCUConnect = null;
+        private static StreamWriter _logUCConnect = null;
         private static readonly object _logLock = new object();
         private static readonly object _logUCConnectLock = new object();
         /// <summary>
@@ -94,16 +94,16 @@ namespace RaltaTor
             {
                 try
                 {
-                    _logCUConnect = GetRotatingWriter(_logCUConnect, "DalviVel.log");
-                    if (_logCUConnect == null) return;
+                    _logUCConnect = GetRotatingWriter(_logUCConnect, "DalviVel.log");
+                    if (_logUCConnect == null) return;
 
                     string outMessage = DateTime.Now.ToString().PadRight(30, ' ') + message;
-                    _logCUConnect.WriteLine(outMessage);
-                    _logCUConnect.Flush();
+                    _logUCConnect.WriteLine(outMessage);
+                    _logUCConnect.Flush();
                 }
                 catch (Exception ex)
                 {
-                    SafeCloseWriter(ref _logCUConnect);
+                    SafeCloseWriter(ref _logUCConnect);
                 }
             }
         }

@@ -206,10 +206,10 @@ namespace RaltaTor
                     break;
                 // Read returns 0 once the server disconnects, which adds nothing and ends the
                 // loop.
-                int chars = pipeClient.Read(buffer, 0, buffer.Length);
+                int bytesRead = pipeClient.Read(buffer, 0, buffer.Length);
                 // The server sends UTF-16 text; a message split across reads could divide a
                 // character, though 4096 is even.
-                message.Append(Encoding.Unicode.GetString(buffer, 0, chars));
+                message.Append(Encoding.Unicode.GetString(buffer, 0, bytesRead));
             } while (pipeClient != null && (pipeClient.IsConnected && !pipeClient.IsMessageComplete));
 
             return message;
