@@ -68,7 +68,7 @@ namespace RennoNix
             }
             try
             {
-                var path = GetVCInstallerPath();
+                GetVCInstallerPath();
                 // Either check failing triggers an install. Because of short-circuiting, the file
                 // check runs only when the registry key exists.
                 if (!IsVCRedistInstalledRegKey() || !IsVCRedistInstalledFiles())
@@ -132,12 +132,12 @@ namespace RennoNix
         {
             try
             {
-                string startupPath = GetVCInstallerPath();
-                Logger.Log($"VC_redist.x64 installer path : [{startupPath}]");
+                string installerPath = GetVCInstallerPath();
+                Logger.Log($"VC_redist.x64 installer path : [{installerPath}]");
                 Logger.Log("Installing VC_redist.x64");
 
-                string installerFileName = Path.GetFileName(startupPath);
-                string installerDirectory = Path.GetDirectoryName(startupPath);
+                string installerFileName = Path.GetFileName(installerPath);
+                string installerDirectory = Path.GetDirectoryName(installerPath);
 
                 // UseShellExecute must be true for the "runas" verb to request elevation. The bare
                 // file name is paired with the installer's own folder as WorkingDirectory.
@@ -178,9 +178,9 @@ namespace RennoNix
                 Thread.Sleep(1000);
                 // 3010: installed, a restart is still needed (the installer runs with /norestart).
                 if (exitCode == 0 || exitCode == 3010)
-                    Logger.Log($"{startupPath}[INSTALLED SUCCESSFULLY]");
+                    Logger.Log($"{installerPath}[INSTALLED SUCCESSFULLY]");
                 else
-                    Logger.Log($"{startupPath}[INSTALL FAILED] ExitCode:[{exitCode}]");
+                    Logger.Log($"{installerPath}[INSTALL FAILED] ExitCode:[{exitCode}]");
             }
             catch (Exception ex)
             {
