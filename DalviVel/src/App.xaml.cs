@@ -15,7 +15,7 @@ namespace DalviVel
         protected override void OnStartup(StartupEventArgs e)
         {
             // tries to take control of the mutex to ensure we are an only instance of the app
-            mutex = new Mutex(true, "F9CE0C4B-0AD2-4D2A-A485-6DBD6F188BFA", out var createdNew);
+            mutex = new Mutex(true, RaltaTor.GeneralConstants.UniqueIdentifier, out var createdNew);
 
             if (!createdNew)
             {

@@ -86,11 +86,11 @@ namespace DalviVel
         {
             if(txtIpAddress.Text != "")
             {
-                txttxtIpAddressPlaceholder.Visibility = Visibility.Hidden;
+                txtIpAddressPlaceholder.Visibility = Visibility.Hidden;
             }
             else
             {
-                txttxtIpAddressPlaceholder.Visibility = Visibility.Visible;
+                txtIpAddressPlaceholder.Visibility = Visibility.Visible;
             }
 
         }
