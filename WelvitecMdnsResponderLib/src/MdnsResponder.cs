@@ -82,7 +82,6 @@ namespace Welvitec.MdnsResponder.Lib
                 // the user metadata in the profile.
                 _serviceProfile.AddProperty("version", "1.0");
                 _serviceProfile.AddProperty("platform", "windows");
-                // (no DaysSinceLastActive or timestamp here)
 
                 // 3) ServiceDiscovery + Advertise
                 _serviceDiscovery = new ServiceDiscovery(_mdns);
