@@ -152,9 +152,9 @@ namespace DaltaBex
                         _logger.LogInformation($"[UpdateManager] ✓ Extracted: {fileName}");
                         
                         // Log what files we have in update folder after extracting
-                        var allInstallersAfterExtract = Directory.GetFiles(_updateFolder);
+                        var filesAfterExtract = Directory.GetFiles(_updateFolder);
                         _logger.LogInformation($"[UpdateManager] Current files in update folder after extracting {fileName}:");
-                        foreach (var file in allInstallersAfterExtract)
+                        foreach (var file in filesAfterExtract)
                         {
                             _logger.LogInformation($"[UpdateManager] - {Path.GetFileName(file)}");
                         }
