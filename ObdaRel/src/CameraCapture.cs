@@ -40,8 +40,8 @@ namespace ObdaRel
             /// OLE Automation booleans use -1 for true, not 1, so put_Visible is passed OABool.True
             /// and not a C# bool.
             /// </summary>
-            public const int False = (int)0;
-            public const int True = (int)-1;
+            public const int False = 0;
+            public const int True = -1;
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace ObdaRel
                 Guid category = CLSID_VideoInputDeviceCategory;
                 // Any non-zero result, including S_FALSE when the category is empty, is treated as
                 // no devices.
-                if (((ICreateDevEnum)devEnum).CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
+                if (devEnum.CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
                 {
                     return devices;
                 }
@@ -773,7 +773,7 @@ namespace ObdaRel
                 devEnum = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_SystemDeviceEnum));
 
                 Guid category = CLSID_VideoInputDeviceCategory;
-                if (((ICreateDevEnum)devEnum).CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
+                if (devEnum.CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
                 {
                     return null;
                 }
