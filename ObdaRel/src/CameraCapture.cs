@@ -388,8 +388,7 @@ namespace ObdaRel
                 // Create the filter graph
                 graphBuilder = (IGraphBuilder)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_FilterGraph));
                 captureGraphBuilder = (ICaptureGraphBuilder2)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_CaptureGraphBuilder2));
-                var captureGraph = (ICaptureGraphBuilder2)captureGraphBuilder;
-                int result = captureGraph.SetFiltergraph(graphBuilder);
+                int result = captureGraphBuilder.SetFiltergraph(graphBuilder);
                 if (result < 0)
                     Marshal.ThrowExceptionForHR(result);
 
@@ -429,7 +428,7 @@ namespace ObdaRel
                 // With both filters null, DirectShow adds whatever decoder and default video
                 // renderer the preview pin needs, and the renderer window becomes the graph's
                 // IVideoWindow.
-                result = captureGraph.RenderStream(
+                result = captureGraphBuilder.RenderStream(
                     ref previewCategory,
                     ref videoMediaType,
                     videoDevice,
