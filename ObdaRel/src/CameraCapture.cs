@@ -526,7 +526,7 @@ namespace ObdaRel
                 {
                     try
                     {
-                        videoWindow.put_Visible(0); // Hide
+                        videoWindow.put_Visible(OABool.False); // Hide
                         // Clearing the owner detaches the renderer window from the host window, so
                         // it does not stay a child of a window that may be destroyed.
                         videoWindow.put_Owner(IntPtr.Zero);
