@@ -1972,7 +1972,7 @@ namespace ObdaRel
         {
             RaltaTor.Logger.Log("Showing the plugin");
 
-            // Phase 1: show window immediately — backend must never block the UI show.
+            // Show window immediately — backend must never block the UI show.
             try
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -1987,10 +1987,10 @@ namespace ObdaRel
                     ApplyButtonVisibility();
                 });
 
-                // Phase 2: load camera devices from backend — heavy gRPC, runs after UI is visible.
+                // Load camera devices from backend — heavy gRPC, runs after UI is visible.
                 await InitializeCameraControlsAsync();
 
-                // Phase 3: set default tab based on configuration.
+                // Set default tab based on configuration.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     bool roomControlEnabled = _mtrClient.RoomControlEnabled;
