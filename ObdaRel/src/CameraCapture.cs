@@ -40,8 +40,8 @@ namespace ObdaRel
             /// OLE Automation booleans use -1 for true, not 1, so put_Visible is passed OABool.True
             /// and not a C# bool.
             /// </summary>
-            public const int False = (int)0;
-            public const int True = (int)-1;
+            public const int False = 0;
+            public const int True = -1;
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace ObdaRel
                 Guid category = CLSID_VideoInputDeviceCategory;
                 // Any non-zero result, including S_FALSE when the category is empty, is treated as
                 // no devices.
-                if (((ICreateDevEnum)devEnum).CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
+                if (devEnum.CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
                 {
                     return devices;
                 }
@@ -388,8 +388,7 @@ namespace ObdaRel
                 // Create the filter graph
                 graphBuilder = (IGraphBuilder)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_FilterGraph));
                 captureGraphBuilder = (ICaptureGraphBuilder2)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_CaptureGraphBuilder2));
-                var captureGraph = (ICaptureGraphBuilder2)captureGraphBuilder;
-                int result = captureGraph.SetFiltergraph(graphBuilder);
+                int result = captureGraphBuilder.SetFiltergraph(graphBuilder);
                 if (result < 0)
                     Marshal.ThrowExceptionForHR(result);
 
@@ -429,7 +428,7 @@ namespace ObdaRel
                 // With both filters null, DirectShow adds whatever decoder and default video
                 // renderer the preview pin needs, and the renderer window becomes the graph's
                 // IVideoWindow.
-                result = captureGraph.RenderStream(
+                result = captureGraphBuilder.RenderStream(
                     ref previewCategory,
                     ref videoMediaType,
                     videoDevice,
@@ -527,7 +526,7 @@ namespace ObdaRel
                 {
                     try
                     {
-                        videoWindow.put_Visible(0); // Hide
+                        videoWindow.put_Visible(OABool.False); // Hide
                         // Clearing the owner detaches the renderer window from the host window, so
                         // it does not stay a child of a window that may be destroyed.
                         videoWindow.put_Owner(IntPtr.Zero);
@@ -773,7 +772,7 @@ namespace ObdaRel
                 devEnum = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_SystemDeviceEnum));
 
                 Guid category = CLSID_VideoInputDeviceCategory;
-                if (((ICreateDevEnum)devEnum).CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
+                if (devEnum.CreateClassEnumerator(ref category, out enumMoniker, 0) != 0 || enumMoniker == null)
                 {
                     return null;
                 }
