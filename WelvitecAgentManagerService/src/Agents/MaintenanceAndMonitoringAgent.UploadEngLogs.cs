@@ -18,9 +18,9 @@ public partial class MaintenanceAndMonitoringAgent
         try
         {
             var requestHeaders = new NatsHeaders();
-            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var uct))
+            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var contentType))
             {
-                requestHeaders["content-type"] = uct;
+                requestHeaders["content-type"] = contentType;
             }
 
             UploadEngLogsRequest req;

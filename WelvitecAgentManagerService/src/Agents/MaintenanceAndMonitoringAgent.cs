@@ -221,13 +221,13 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
             }
 
             // Firmware update subscription
-            string? fwSubject;
+            string? subject;
             if (_firmwareUpdateHandler != null)
             {
-                fwSubject = TopicBuilder.FirmwareUpdate(Id);
-                _logger.LogInformation("Subscribing to firmware update topic: {subject} for {AgentId}", fwSubject, Id);
+                subject = TopicBuilder.FirmwareUpdate(Id);
+                _logger.LogInformation("Subscribing to firmware update topic: {subject} for {AgentId}", subject, Id);
                 _fwSubscription = await GetNatsRelayClient().SubscribeWithReplyAsync<byte[]>(
-                    fwSubject,
+                    subject,
                     async msg => await HandleFirmwareUpdateMessage(msg, capturedToken),
                     Id,
                     ct).ConfigureAwait(false);
@@ -239,16 +239,16 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
                     return;
                 }
 
-                _logger.LogInformation("Subscribed to firmware update topic: {subject}", fwSubject);
+                _logger.LogInformation("Subscribed to firmware update topic: {subject}", subject);
             }
 
             // Reboot subscription
             if (_rebootHandler != null)
             {
-                fwSubject = TopicBuilder.Reboot(Id);
-                _logger.LogInformation("Subscribing to reboot topic: {subject} for {AgentId}", fwSubject, Id);
+                subject = TopicBuilder.Reboot(Id);
+                _logger.LogInformation("Subscribing to reboot topic: {subject} for {AgentId}", subject, Id);
                 _rebootSubscription = await GetNatsRelayClient().SubscribeWithReplyAsync<byte[]>(
-                    fwSubject,
+                    subject,
                     async msg => await HandleRebootMessage(msg, capturedToken),
                     Id,
                     ct).ConfigureAwait(false);
@@ -260,16 +260,16 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
                     return;
                 }
 
-                _logger.LogInformation("Subscribed to reboot topic: {subject}", fwSubject);
+                _logger.LogInformation("Subscribed to reboot topic: {subject}", subject);
             }
 
             // Upload eng logs subscription (only for main device, not peripheral)
             if (!DeviceContext.IsPeripheral && _uploadEngLogsHandler != null)
             {
-                fwSubject = TopicBuilder.UploadEngLogs(Id);
-                _logger.LogInformation("Subscribing to upload eng logs topic: {subject} for {AgentId}", fwSubject, Id);
+                subject = TopicBuilder.UploadEngLogs(Id);
+                _logger.LogInformation("Subscribing to upload eng logs topic: {subject} for {AgentId}", subject, Id);
                 _uploadEngLogsSubscription = await GetNatsRelayClient().SubscribeWithReplyAsync<byte[]>(
-                    fwSubject,
+                    subject,
                     async msg => await HandleUploadEngLogsMessage(msg, capturedToken),
                     Id,
                     ct).ConfigureAwait(false);
@@ -281,7 +281,7 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
                     return;
                 }
 
-                _logger.LogInformation("Subscribed to upload eng logs topic: {subject}", fwSubject);
+                _logger.LogInformation("Subscribed to upload eng logs topic: {subject}", subject);
             }
 
             _logger.LogInformation("All subscriptions established for MaintenanceAndMonitoringAgent {AgentId}", Id);
@@ -472,9 +472,9 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
             var replyTo = msg.ReplyTo;
             var requestHeaders = new NatsHeaders();
             // Only content-type is copied from the request into the reply headers.
-            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var rct))
+            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var contentType))
             {
-                requestHeaders["content-type"] = rct;
+                requestHeaders["content-type"] = contentType;
             }
 
             // Check whether the command gate allows a reboot.
@@ -547,9 +547,9 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
             var payload = msg.Data;
 
             var requestHeaders = new NatsHeaders();
-            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var uct))
+            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var contentType))
             {
-                requestHeaders["content-type"] = uct;
+                requestHeaders["content-type"] = contentType;
             }
 
             UpdateFwRequest req;
@@ -683,9 +683,9 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
             var replyTo = msg.ReplyTo;
             var data = msg.Data ?? Array.Empty<byte>(); // an empty UnregisterRequest arrives as no payload
             var requestHeaders = new NatsHeaders();
-            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var ucc))
+            if (msg.Headers != null && msg.Headers.TryGetValue("content-type", out var contentType))
             {
-                requestHeaders["content-type"] = ucc;
+                requestHeaders["content-type"] = contentType;
             }
 
             if (_unregisterHandler is null)

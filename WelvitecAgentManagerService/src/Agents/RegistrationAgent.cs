@@ -581,7 +581,7 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
                 return;
             }
 
-            var (payload, publicKey) = result.Value;
+            var (payload, jwt) = result.Value;
 
             // Load WorkplaceInformation as domain object
             WorkplaceInformation? workplaceInfo = await _handler

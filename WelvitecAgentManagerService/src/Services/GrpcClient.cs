@@ -41,20 +41,18 @@ public class GrpcClient : GrpcClientBase<UsbManagerService.UsbManagerServiceClie
 
         try
         {
-            var response = await InvokeWithRetryAsync(async attempt =>
+            return await InvokeWithRetryAsync(async attempt =>
             {
                 var request = new ListDevicesRequest();
-                var call = await Client.ListDevicesAsync(
+                var response = await Client.ListDevicesAsync(
                     request: request,
                     headers: null,
                     deadline: deadline,
                     cancellationToken: ct).ResponseAsync.ConfigureAwait(false);
 
-                Logger.LogDebug("ListDevicesAsync succeeded (devices={Count}).", call.Devices.Count);
-                return call;
+                Logger.LogDebug("ListDevicesAsync succeeded (devices={Count}).", response.Devices.Count);
+                return response;
             }, "ListDevices", ct).ConfigureAwait(false);
-
-            return response;
         }
         catch (RpcException rpcEx)
         {
