@@ -23,7 +23,6 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
     private readonly IHandlerFactory _handlerFactory;
     private readonly IGrpcClient _grpcClient;
     private readonly IUvcGrpcClient _uvcGrpcClient;
-    private readonly NatsOptions _natsOpts;
     private readonly IDeviceDefinitionService _deviceDefinitionService;
     private readonly ISettingsMatchingService _settingsMatchingService;
     private readonly IEngineIdentifierService _engineIdentifierService;
@@ -69,7 +68,6 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
     {
         _grpcClient = grpcClient ?? throw new ArgumentNullException(nameof(grpcClient));
         _uvcGrpcClient = uvcGrpcClient ?? throw new ArgumentNullException(nameof(uvcGrpcClient));
-        _natsOpts = natsOptions?.Value ?? throw new ArgumentNullException(nameof(natsOptions));
         _handlerFactory = handlerFactory ?? throw new ArgumentNullException(nameof(handlerFactory));
         _deviceDefinitionService = deviceDefinitionService ?? throw new ArgumentNullException(nameof(deviceDefinitionService));
         _settingsMatchingService = settingsMatchingService ?? throw new ArgumentNullException(nameof(settingsMatchingService));
@@ -208,7 +206,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
             var deviceModel = DeviceContext.DeviceModel;
 
             // NATS URL - engine expects full URI format
-            var natsUrl = $"nats://{_natsOpts.NatsRelayServerUrl}";
+            var natsUrl = $"nats://{_natsOptions.NatsRelayServerUrl}";
 
             // Build engine configuration
             var engineConfig = new EngineConfiguration

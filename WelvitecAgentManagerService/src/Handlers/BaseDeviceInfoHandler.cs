@@ -146,15 +146,13 @@ public abstract class BaseDeviceInfoHandler : IDeviceInfoHandler
 
         // The "with" expression copies the record and leaves the input unchanged. Only the four
         // listed fields get defaults. DeviceId is never defaulted and must be supplied.
-        var normalized = data with
+        return data with
         {
             ProductFamily = string.IsNullOrWhiteSpace(data.ProductFamily) ? "UNKNOWN" : data.ProductFamily,
             ProductModel = string.IsNullOrWhiteSpace(data.ProductModel) ? "UNKNOWN" : data.ProductModel,
             SerialNumber = string.IsNullOrWhiteSpace(data.SerialNumber) ? "UNKNOWN" : data.SerialNumber,
             FirmwareVersion = string.IsNullOrWhiteSpace(data.FirmwareVersion) ? "0.0.0" : data.FirmwareVersion,
         };
-
-        return normalized;
     }
 
     /// <summary>

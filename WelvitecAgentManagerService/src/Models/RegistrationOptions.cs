@@ -115,9 +115,7 @@ namespace Welvitec.AgentManager.Service.Models
                 // A device counts as peripheral only once its directory already exists, so a new
                 // peripheral lands in the base directory until the overload taking isPeripheral is
                 // used.
-                var peripheralDir = Path.Combine(DataDirectory, PeripheralsDirectory, sanitizedId);
-                
-                return peripheralDir;
+                return Path.Combine(DataDirectory, PeripheralsDirectory, sanitizedId);
             }
 
             // For CONF or new/unknown devices: use base data directory
@@ -146,9 +144,7 @@ namespace Welvitec.AgentManager.Service.Models
             {
                 // Create peripheral-specific directory (whether known or new/unknown)
                 var sanitizedId = SanitizeForPath(deviceId);
-                var peripheralDir = Path.Combine(DataDirectory, PeripheralsDirectory, sanitizedId);
-                
-                return peripheralDir;
+                return Path.Combine(DataDirectory, PeripheralsDirectory, sanitizedId);
             }
 
             // For CONF devices: use base data directory

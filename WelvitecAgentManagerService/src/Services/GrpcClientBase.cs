@@ -119,8 +119,7 @@ namespace Welvitec.AgentManager.Service.Services
 
                     // The attempt number passed in starts at 1 and rises by one per retry, so the
                     // delegate can tell a first call from a retry.
-                    var result = await action(attempts).ConfigureAwait(false);
-                    return result;
+                    return await action(attempts).ConfigureAwait(false);
                 }
                 catch (RpcException ex) when (IsTransient(ex.StatusCode) && attempts < maxAttempts)
                 {

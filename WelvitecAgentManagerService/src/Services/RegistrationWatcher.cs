@@ -39,8 +39,7 @@ public class RegistrationWatcher : BackgroundService
 
     public RegistrationWatcher(ILogger<RegistrationWatcher> logger, IOptions<RegistrationOptions> options)
     {
-        var opts = options?.Value ?? throw new ArgumentNullException(nameof(options));
-        _options = opts;
+        _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 

@@ -88,7 +88,7 @@ public sealed class SettingConverterService
                     settingName,
                     stringValue,
                     i);
-                return (uint)(availableOptionsGrpc?[i] ?? 0);
+                return availableOptionsGrpc?[i] ?? 0;
             }
         }
 
