@@ -213,7 +213,7 @@ namespace Welvitec.AgentManager.Service
                     // this setting.
                     return new SocketsHttpHandler
                     {
-                        ConnectTimeout = TimeSpan.FromSeconds(10)
+                        ConnectTimeout = TimeSpan.FromSeconds(OptionsHelper.FirmwareDownloadConnectTimeoutSeconds)
                     };
                 });
 

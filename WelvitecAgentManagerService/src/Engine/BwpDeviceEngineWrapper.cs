@@ -137,7 +137,7 @@ namespace Welvitec.AgentManager.Service.Engine
                 if (_engineHandle == nint.Zero) return false;
                 // Connected only when the query itself succeeds and reports a non-zero flag; a
                 // failed query counts as disconnected.
-                return BwpDeviceEngineInterop.bwp_deveng_nats_client_is_connected(_engineHandle, out var isConnected) == 0 && isConnected != 0;
+                return BwpDeviceEngineInterop.bwp_deveng_nats_client_is_connected(_engineHandle, out var isConnected) == BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS && isConnected != 0;
             }
         }
 
@@ -226,7 +226,7 @@ namespace Welvitec.AgentManager.Service.Engine
 
             // On failure every block from this call is freed and no handle is kept, so
             // _isInitialized stays false and Initialize can be retried.
-            if (result != 0)
+            if (result != BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS)
             {
                 FreeInitializationMemory();
                 throw new InvalidOperationException($"Failed to create BWP Device Engine. Result: {result}");
@@ -298,7 +298,7 @@ namespace Welvitec.AgentManager.Service.Engine
 
             var result = BwpDeviceEngineInterop.bwp_deveng_nats_client_connect(_engineHandle, ref natsConfig);
 
-            if (result == 0)
+            if (result == BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS)
             {
                 _logger.LogInformation("Engine connected to NATS at {Url}", _config.NatsUrl);
                 return true;
@@ -324,7 +324,7 @@ namespace Welvitec.AgentManager.Service.Engine
             }
 
             var result = BwpDeviceEngineInterop.bwp_deveng_nats_client_disconnect(_engineHandle);
-            return result == 0;
+            return result == BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS;
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace Welvitec.AgentManager.Service.Engine
             {
                 _logger.LogDebug("Starting entity registration bracket...");
                 var startResult = BwpDeviceEngineInterop.bwp_deveng_start_entity_registration_change(_engineHandle);
-                if (startResult != 0)
+                if (startResult != BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS)
                 {
                     throw new InvalidOperationException($"Failed to start entity registration. Result: {startResult}");
                 }
@@ -381,14 +381,14 @@ namespace Welvitec.AgentManager.Service.Engine
 
                 _logger.LogDebug("Registering entity with {Count} components", _components.Count);
                 var result = BwpDeviceEngineInterop.bwp_deveng_register_entity(_engineHandle, _entityHandle);
-                if (result != 0)
+                if (result != BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS)
                 {
                     throw new InvalidOperationException($"Failed to register entity. Result: {result}");
                 }
 
                 _logger.LogDebug("Concluding entity registration bracket...");
                 var concludeResult = BwpDeviceEngineInterop.bwp_deveng_conclude_entity_registration_change(_engineHandle);
-                if (concludeResult != 0)
+                if (concludeResult != BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS)
                 {
                     throw new InvalidOperationException($"Failed to conclude entity registration. Result: {concludeResult}");
                 }
@@ -456,7 +456,7 @@ namespace Welvitec.AgentManager.Service.Engine
             }
 
             var result = BwpDeviceEngineInterop.bwp_deveng_tick(_engineHandle, elapsedMs);
-            return result == 0;
+            return result == BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS;
         }
 
         /// <summary>
@@ -574,7 +574,7 @@ namespace Welvitec.AgentManager.Service.Engine
 
             // On failure the buffers are freed at once; _entityHandle is written by the out
             // parameter and is not reset here.
-            if (result != 0)
+            if (result != BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS)
             {
                 FreeEntityMemory();
                 throw new InvalidOperationException($"Failed to create entity for {deviceModel}");

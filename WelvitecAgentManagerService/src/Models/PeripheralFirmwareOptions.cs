@@ -1,3 +1,5 @@
+using Welvitec.AgentManager.Service.Helpers;
+
 namespace Welvitec.AgentManager.Service.Models;
 
 /// <summary>
@@ -14,12 +16,12 @@ public class PeripheralFirmwareOptions
     /// Default timeout in minutes for base64 download operations.
     /// Default: 5 minutes
     /// </summary>
-    public int DownloadTimeoutMinutes { get; set; } = 5;
+    public int DownloadTimeoutMinutes { get; set; } = OptionsHelper.DefaultFirmwareDownloadTimeoutMinutes;
 
     /// <summary>
     /// Maximum allowed file size for downloads in bytes.
     /// Default: 500 MB (524,288,000 bytes)
     /// Prevents disk exhaustion attacks and ensures reasonable transfer times.
     /// </summary>
-    public long MaxDownloadSizeBytes { get; set; } = 500L * 1024 * 1024;
+    public long MaxDownloadSizeBytes { get; set; } = OptionsHelper.DefaultFirmwareMaxDownloadBytes;
 }

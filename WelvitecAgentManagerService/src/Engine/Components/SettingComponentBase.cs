@@ -190,7 +190,7 @@ public abstract class SettingComponentBase : ISettingComponent, IDisposable
             out _componentHandle);
 
         // On failure Dispose is never reached, so the GC handle is freed here.
-        if (result != 0)
+        if (result != BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS)
         {
             // Cleanup on failure
             FreeAllocatedMemory();
@@ -431,14 +431,14 @@ public abstract class SettingComponentBase : ISettingComponent, IDisposable
             // Pushes the value through notify instead of returning it, so the engine gets it from
             // the notify call.
             NotifyCurrentValue();
-            return 0;
+            return BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error in CollectCurrentValue for {SettingName}", _settingName);
             // Native callers read 0 as success and -1 as failure; every callback returns one of
             // these.
-            return -1;
+            return BwpDeviceEngineInterop.BWP_DEVENG_RET_ERROR;
         }
     }
 
@@ -473,7 +473,7 @@ public abstract class SettingComponentBase : ISettingComponent, IDisposable
                     _settingName, payload.ValueCase);
                 // Derived classes return false only for a payload of the wrong type; a disallowed
                 // string is replaced, not rejected.
-                return -1;
+                return BwpDeviceEngineInterop.BWP_DEVENG_RET_ERROR;
             }
             
             // Logging, notifying and the user callback all run after the lock is released so
@@ -509,12 +509,12 @@ public abstract class SettingComponentBase : ISettingComponent, IDisposable
                 });
             }
             
-            return 0;
+            return BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error setting {SettingName}", _settingName);
-            return -1;
+            return BwpDeviceEngineInterop.BWP_DEVENG_RET_ERROR;
         }
     }
 
@@ -524,7 +524,7 @@ public abstract class SettingComponentBase : ISettingComponent, IDisposable
     private int SetupChangeListener(nint context)
     {
         _logger.LogInformation("[ChangeListener] Cloud subscribed to {SettingName}", _settingName);
-        return 0;
+        return BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS;
     }
 
     /// <summary>
@@ -533,7 +533,7 @@ public abstract class SettingComponentBase : ISettingComponent, IDisposable
     private int TeardownChangeListener(nint context)
     {
         _logger.LogInformation("[ChangeListener] Cloud unsubscribed from {SettingName}", _settingName);
-        return 0;
+        return BwpDeviceEngineInterop.BWP_DEVENG_RET_SUCCESS;
     }
 
     public virtual void Dispose()
