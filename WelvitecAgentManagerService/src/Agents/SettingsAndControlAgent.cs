@@ -294,13 +294,13 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
             // primary already succeeded.
             hasSettings |= await TryMergeSettingsFromPrimarySourceAsync(
                 "primary",
-                GetComponentDefinitionsBySource(componentDefinitions, "Primary"),
+                GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Primary),
                 mergedSettings,
                 ct).ConfigureAwait(false);
 
             hasSettings |= await TryMergeSettingsFromUvcSourceAsync(
                 "uvc",
-                GetComponentDefinitionsBySource(componentDefinitions, "Uvc"),
+                GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Uvc),
                 mergedSettings,
                 ct).ConfigureAwait(false);
 
@@ -679,7 +679,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
     private static string GetSettingsSource(ComponentDefinition componentDefinition)
     {
         return string.IsNullOrWhiteSpace(componentDefinition.SettingsSource)
-            ? "Primary"
+            ? SettingSources.Primary
             : componentDefinition.SettingsSource;
     }
 
@@ -719,7 +719,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
                 UsbManager.SetSettingsResponse? response;
                 // The Uvc client returns a result object that is never null, while the primary
                 // client's response is null-checked and treated as a failure when missing.
-                if (string.Equals(source, "Uvc", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(source, SettingSources.Uvc, StringComparison.OrdinalIgnoreCase))
                 {
                     var uvcResult = await _uvcGrpcClient.SetSettingsAsync(DeviceContext.SerialNumber, settingsJson, CancellationToken.None, grpcOperationTimeout).ConfigureAwait(false);
                     LogSettingsUpdateResult(source, settingName, uvcResult.Success, uvcResult.Error);
@@ -926,7 +926,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
         StartSettingsWatchStream(
             _grpcClient,
             "primary",
-            GetComponentDefinitionsBySource(componentDefinitions, "Primary"),
+            GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Primary),
             out _settingsWatchCts,
             out _settingsWatchTask);
 
@@ -935,7 +935,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
         _uvcSettingsWatchCts = null;
         _uvcSettingsWatchTask = null;
 
-        if (GetComponentDefinitionsBySource(componentDefinitions, "Uvc").Count > 0)
+        if (GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Uvc).Count > 0)
         {
             _logger.LogInformation(
                 "Skipping uvc settings watch stream for {Serial} because the UVC gRPC service does not expose WatchSettings.",

@@ -78,8 +78,8 @@ namespace Welvitec.AgentManager.Service.Factories
             try
             {
                 var deviceDataDir = _registrationOptions.GetDeviceDataDirectory(serialNumber, isPeripheral);
-                var bwpidsPath = Path.Combine(deviceDataDir, "bwpids.txt");
-                var credsPath = Path.Combine(deviceDataDir, "credentials.creds");
+                var bwpidsPath = Path.Combine(deviceDataDir, RegistrationFileNames.BwpIds);
+                var credsPath = Path.Combine(deviceDataDir, RegistrationFileNames.Credentials);
 
                 // Both files must exist for complete registration
                 return File.Exists(bwpidsPath) && File.Exists(credsPath);
@@ -94,8 +94,8 @@ namespace Welvitec.AgentManager.Service.Factories
         private (string deviceId, string jwt) ReadRegistrationFiles(string serialNumber, bool isPeripheral)
         {
             var deviceDataDir = _registrationOptions.GetDeviceDataDirectory(serialNumber, isPeripheral);
-            var bwpidsPath = Path.Combine(deviceDataDir, "bwpids.txt");
-            var credsPath = Path.Combine(deviceDataDir, "credentials.creds");
+            var bwpidsPath = Path.Combine(deviceDataDir, RegistrationFileNames.BwpIds);
+            var credsPath = Path.Combine(deviceDataDir, RegistrationFileNames.Credentials);
 
             // Read device ID directly from bwpids.txt (single source of truth for registered ID)
             string? deviceId;

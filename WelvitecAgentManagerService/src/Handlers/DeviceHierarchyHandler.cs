@@ -127,7 +127,7 @@ namespace Welvitec.AgentManager.Service.Handlers
             try
             {
                 // Try to read compute device ID from bwpids.txt
-                var bwpidsPath = System.IO.Path.Combine(_registrationOptions.DataDirectory, "bwpids.txt");
+                var bwpidsPath = System.IO.Path.Combine(_registrationOptions.DataDirectory, RegistrationFileNames.BwpIds);
                 // This reads the shared DataDirectory file, not a per-device directory, since the
                 // parent is the compute device's own registration ID.
                 if (!System.IO.File.Exists(bwpidsPath))

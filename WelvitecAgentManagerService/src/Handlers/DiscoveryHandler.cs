@@ -233,7 +233,7 @@ namespace Welvitec.AgentManager.Service.Handlers
                 // Load from the device-specific directory, or generate once, cache in memory and persist
                 try
                 {
-                    var ephemeralIdPath = System.IO.Path.Combine(_deviceDataDirectory, "ephemeral_id.txt");
+                    var ephemeralIdPath = System.IO.Path.Combine(_deviceDataDirectory, RegistrationFileNames.EphemeralId);
                     if (System.IO.File.Exists(ephemeralIdPath))
                     {
                         var existingId = System.IO.File.ReadAllText(ephemeralIdPath).Trim();
@@ -283,7 +283,7 @@ namespace Welvitec.AgentManager.Service.Handlers
             try
             {
                 // Load workplace information from device-specific ID file
-                var idFilePath = System.IO.Path.Combine(_deviceDataDirectory, "bwpids.txt");
+                var idFilePath = System.IO.Path.Combine(_deviceDataDirectory, RegistrationFileNames.BwpIds);
                 if (!System.IO.File.Exists(idFilePath))
                 {
                     // File hasn't been created yet - device registration may not have succeeded

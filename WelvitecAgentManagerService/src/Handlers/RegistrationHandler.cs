@@ -139,7 +139,7 @@ namespace Welvitec.AgentManager.Service.Handlers
         {
             try
             {
-                var bwpidsPath = Path.Combine(_deviceDataDirectory, "bwpids.txt");
+                var bwpidsPath = Path.Combine(_deviceDataDirectory, RegistrationFileNames.BwpIds);
                 // Line order DeviceId, OrgId, LocationID is the contract
                 // LoadWorkplaceInformationAsync reads back by index.
                 var data = new[] { jwt.DeviceId, jwt.OrgId, jwt.LocationID };
@@ -162,8 +162,8 @@ namespace Welvitec.AgentManager.Service.Handlers
         {
             try
             {
-                var credsPath = Path.Combine(_deviceDataDirectory, "credentials.creds");
-                var keypairPath = Path.Combine(_deviceDataDirectory, "keypair.txt");
+                var credsPath = Path.Combine(_deviceDataDirectory, RegistrationFileNames.Credentials);
+                var keypairPath = Path.Combine(_deviceDataDirectory, RegistrationFileNames.KeyPair);
 
                 // Read the seed from keypair.txt (second line)
                 var keypairLines = await File.ReadAllLinesAsync(keypairPath, ct);
@@ -199,7 +199,7 @@ namespace Welvitec.AgentManager.Service.Handlers
         {
             try
             {
-                var natsConfPath = Path.Combine(_deviceDataDirectory, "nats.conf");
+                var natsConfPath = Path.Combine(_deviceDataDirectory, RegistrationFileNames.NatsConf);
                 // The URL is inserted verbatim; a null or empty value still produces a file with
                 // an empty server entry.
                 var config = "# NATS Server Configuration\nserver: " + natsUrl + "\n";
@@ -220,7 +220,7 @@ namespace Welvitec.AgentManager.Service.Handlers
 
         private async Task<(string PublicKey, string Seed)> GetOrCreateKeyPairAsync(CancellationToken ct)
         {
-            var keypairPath = Path.Combine(_deviceDataDirectory, "keypair.txt");
+            var keypairPath = Path.Combine(_deviceDataDirectory, RegistrationFileNames.KeyPair);
 
             try
             {
@@ -277,7 +277,7 @@ namespace Welvitec.AgentManager.Service.Handlers
         {
             try
             {
-                var bwpidsPath = Path.Combine(_deviceDataDirectory, "bwpids.txt");
+                var bwpidsPath = Path.Combine(_deviceDataDirectory, RegistrationFileNames.BwpIds);
 
                 if (!File.Exists(bwpidsPath))
                 {
@@ -375,7 +375,7 @@ namespace Welvitec.AgentManager.Service.Handlers
         {
             try
             {
-                var credsPath = Path.Combine(_deviceDataDirectory, "credentials.creds");
+                var credsPath = Path.Combine(_deviceDataDirectory, RegistrationFileNames.Credentials);
 
                 if (!File.Exists(credsPath))
                 {

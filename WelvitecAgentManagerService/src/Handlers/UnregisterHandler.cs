@@ -116,7 +116,7 @@ namespace Welvitec.AgentManager.Service.Handlers
                 {
                     // ephemeral_id.txt is added to RequiredFiles, so the next start rediscovers
                     // with a fresh ephemeral ID instead of reusing the old one.
-                    var filesToDelete = _registrationOptions.RequiredFiles.Concat(new[] { "ephemeral_id.txt" })
+                    var filesToDelete = _registrationOptions.RequiredFiles.Concat(new[] { RegistrationFileNames.EphemeralId })
                         .Select(fileName => Path.Combine(deviceDataDir, fileName)).ToArray();
 
                     _logger.LogInformation("Deleting {Count} registration files for compute device", filesToDelete.Length);

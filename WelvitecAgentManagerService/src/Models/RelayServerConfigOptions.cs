@@ -14,7 +14,7 @@ namespace Welvitec.AgentManager.Service.Models;
         [Required]
         
         #pragma warning disable CA1054 
-        public string ModelName { get; set; } = "UCC-{0}{1}";
+        public string ModelName { get; set; } = RelayServerDefaults.ModelName;
         #pragma warning restore CA1054 
 
         /// <summary>

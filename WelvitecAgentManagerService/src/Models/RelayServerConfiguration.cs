@@ -83,13 +83,13 @@ namespace Welvitec.AgentManager.Service.Models
         public string FirmwareVersion { get; set; } = RelayServerDefaults.FirmwareVersion; // Default value, overridden by appsettings config
 
         [JsonPropertyName("ModelName")]
-        public string ModelName { get; set; } = "UCC-{0}{1}";
+        public string ModelName { get; set; } = RelayServerDefaults.ModelName;
 
         [JsonPropertyName("ProductFamily")]
-        public string ProductFamily { get; set; } = "RALTATORC";
+        public string ProductFamily { get; set; } = RelayServerDefaults.ProductFamily;
 
         [JsonPropertyName("SerialNumber")]
-        public string SerialNumber { get; set; } = "000000000"; // Default value, overridden by appsettings config
+        public string SerialNumber { get; set; } = RelayServerDefaults.SerialNumber; // Default value, overridden by appsettings config
     }
 
 

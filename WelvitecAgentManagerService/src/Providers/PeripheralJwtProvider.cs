@@ -137,7 +137,7 @@ namespace Welvitec.AgentManager.Service.Providers
             try
             {
                 var deviceDataDirectory = _options.GetDeviceDataDirectory(deviceId);
-                var credentialsFilePath = Path.Combine(deviceDataDirectory, "credentials.creds");
+                var credentialsFilePath = Path.Combine(deviceDataDirectory, RegistrationFileNames.Credentials);
 
                 if (!File.Exists(credentialsFilePath))
                 {

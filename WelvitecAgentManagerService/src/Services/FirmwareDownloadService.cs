@@ -192,7 +192,7 @@ public sealed class FirmwareDownloadService : IFirmwareDownloadService
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
 
-            request.Headers.TryAddWithoutValidation("x-ms-blob-type", "BlockBlob");
+            request.Headers.TryAddWithoutValidation(OptionsHelper.AzureBlobTypeHeaderName, OptionsHelper.AzureBlobTypeHeaderValue);
 
             using var response = await _httpClient
                 .SendAsync(

@@ -1,5 +1,6 @@
 using System.Text.Json;
 
+using Welvitec.AgentManager.Service.Constants;
 using Welvitec.AgentManager.Service.Contracts;
 using Welvitec.AgentManager.Service.Models;
 
@@ -52,7 +53,7 @@ public sealed class UvcGrpcClient : GrpcClientBase<CameraService.CameraServiceCl
                 // response.
                 var headers = new Metadata
                 {
-                    { "x-include-video-proc-settings", "true" }
+                    { UvcProcSettingConstant.IncludeVideoProcSettingsHeader, "true" }
                 };
 
                 var callOptions = new CallOptions(

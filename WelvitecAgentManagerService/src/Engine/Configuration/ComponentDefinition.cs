@@ -38,7 +38,7 @@ public class ComponentDefinition
     /// Data source for the setting (e.g., "Primary").
     /// </summary>
     [JsonPropertyName("settingsSource")]
-    public string SettingsSource { get; set; } = "Primary";
+    public string SettingsSource { get; set; } = SettingSources.Primary;
 
     /// <summary>
     /// Optional settings to mirror writes to.

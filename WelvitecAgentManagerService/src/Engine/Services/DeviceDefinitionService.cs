@@ -111,7 +111,7 @@ public sealed class DeviceDefinitionService : IDeviceDefinitionService
                 }
 
                 // Apply path mapping for unqualified common settings that are not UVC-sourced
-                var shouldApplyPathMapping = !setting.Name.Contains('.') && setting.SettingsSource != "Uvc";
+                var shouldApplyPathMapping = !setting.Name.Contains('.') && setting.SettingsSource != SettingSources.Uvc;
 
                 var expandedName = shouldApplyPathMapping
                     ? ExpandPath(device.SettingsBasePath, setting.Name)
