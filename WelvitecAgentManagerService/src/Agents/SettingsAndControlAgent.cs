@@ -23,7 +23,6 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
     private readonly IHandlerFactory _handlerFactory;
     private readonly IGrpcClient _grpcClient;
     private readonly IUvcGrpcClient _uvcGrpcClient;
-    private readonly NatsOptions _natsOpts;
     private readonly IDeviceDefinitionService _deviceDefinitionService;
     private readonly ISettingsMatchingService _settingsMatchingService;
     private readonly IEngineIdentifierService _engineIdentifierService;
@@ -69,7 +68,6 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
     {
         _grpcClient = grpcClient ?? throw new ArgumentNullException(nameof(grpcClient));
         _uvcGrpcClient = uvcGrpcClient ?? throw new ArgumentNullException(nameof(uvcGrpcClient));
-        _natsOpts = natsOptions?.Value ?? throw new ArgumentNullException(nameof(natsOptions));
         _handlerFactory = handlerFactory ?? throw new ArgumentNullException(nameof(handlerFactory));
         _deviceDefinitionService = deviceDefinitionService ?? throw new ArgumentNullException(nameof(deviceDefinitionService));
         _settingsMatchingService = settingsMatchingService ?? throw new ArgumentNullException(nameof(settingsMatchingService));
@@ -208,7 +206,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
             var deviceModel = DeviceContext.DeviceModel;
 
             // NATS URL - engine expects full URI format
-            var natsUrl = $"nats://{_natsOpts.NatsRelayServerUrl}";
+            var natsUrl = $"nats://{_natsOptions.NatsRelayServerUrl}";
 
             // Build engine configuration
             var engineConfig = new EngineConfiguration
@@ -296,13 +294,13 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
             // primary already succeeded.
             hasSettings |= await TryMergeSettingsFromPrimarySourceAsync(
                 "primary",
-                GetComponentDefinitionsBySource(componentDefinitions, "Primary"),
+                GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Primary),
                 mergedSettings,
                 ct).ConfigureAwait(false);
 
             hasSettings |= await TryMergeSettingsFromUvcSourceAsync(
                 "uvc",
-                GetComponentDefinitionsBySource(componentDefinitions, "Uvc"),
+                GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Uvc),
                 mergedSettings,
                 ct).ConfigureAwait(false);
 
@@ -681,7 +679,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
     private static string GetSettingsSource(ComponentDefinition componentDefinition)
     {
         return string.IsNullOrWhiteSpace(componentDefinition.SettingsSource)
-            ? "Primary"
+            ? SettingSources.Primary
             : componentDefinition.SettingsSource;
     }
 
@@ -721,7 +719,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
                 UsbManager.SetSettingsResponse? response;
                 // The Uvc client returns a result object that is never null, while the primary
                 // client's response is null-checked and treated as a failure when missing.
-                if (string.Equals(source, "Uvc", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(source, SettingSources.Uvc, StringComparison.OrdinalIgnoreCase))
                 {
                     var uvcResult = await _uvcGrpcClient.SetSettingsAsync(DeviceContext.SerialNumber, settingsJson, CancellationToken.None, grpcOperationTimeout).ConfigureAwait(false);
                     LogSettingsUpdateResult(source, settingName, uvcResult.Success, uvcResult.Error);
@@ -928,7 +926,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
         StartSettingsWatchStream(
             _grpcClient,
             "primary",
-            GetComponentDefinitionsBySource(componentDefinitions, "Primary"),
+            GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Primary),
             out _settingsWatchCts,
             out _settingsWatchTask);
 
@@ -937,7 +935,7 @@ public class SettingsAndControlAgent : BaseAgent, ISettingsAndControlAgent
         _uvcSettingsWatchCts = null;
         _uvcSettingsWatchTask = null;
 
-        if (GetComponentDefinitionsBySource(componentDefinitions, "Uvc").Count > 0)
+        if (GetComponentDefinitionsBySource(componentDefinitions, SettingSources.Uvc).Count > 0)
         {
             _logger.LogInformation(
                 "Skipping uvc settings watch stream for {Serial} because the UVC gRPC service does not expose WatchSettings.",
