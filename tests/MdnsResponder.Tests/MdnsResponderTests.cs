@@ -35,7 +35,8 @@ public class MdnsResponderTests
         Assert.DoesNotContain(answers, m => m.Answers.Any(r => r.Name.ToString().Contains("_other")));
 
         client.SendQuery("_welvitec-wpdiscovery._tcp.local", type: DnsType.PTR);
-        await Task.Delay(1000);
+        // The re-announce sends twice, 1 s apart: both are in before the responder stops.
+        await Task.Delay(1500);
         var records = answers.SelectMany(m => m.Answers.Concat(m.AdditionalRecords)).ToList();
         var ptr = Assert.Single(records.OfType<PTRRecord>().Where(r => r.Name.ToString() == "_welvitec-wpdiscovery._tcp.local").Select(r => r.DomainName.ToString()).Distinct());
         Assert.Equal("room-7._welvitec-wpdiscovery._tcp.local", ptr);
