@@ -375,4 +375,20 @@ public abstract class BaseAgent : IAgent
     {
         // Derived agents should override to cancel any pending work.
     }
+
+    /// <summary>
+    /// Takes an agent's subscription lock at stop, waiting for a subscription pass in progress;
+    /// the lock is then kept until the agent disposes it.
+    /// </summary>
+    protected static void TakeSubscriptionLockForStop(SemaphoreSlim subscriptionLock)
+    {
+        try
+        {
+            subscriptionLock.Wait();
+        }
+        catch (ObjectDisposedException)
+        {
+            // A second stop (dispose stops again) finds the lock disposed by the first.
+        }
+    }
 }

@@ -394,14 +394,7 @@ public class DiscoveryAgent : BaseAgent, IDiscoveryAgent
         // Disposed synchronously under _subscriptionLock, so a subscribe in progress ends before it
         // and none follows. Removing the device's entries from the info client lets a later agent
         // subscribe.
-        try
-        {
-            _subscriptionLock.Wait();
-        }
-        catch (ObjectDisposedException)
-        {
-            // A second stop (dispose stops again) finds the lock disposed by the first.
-        }
+        TakeSubscriptionLockForStop(_subscriptionLock);
         _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).GetAwaiter().GetResult();
         _discoverySubscription?.Dispose();
         _discoverySubscription = null;

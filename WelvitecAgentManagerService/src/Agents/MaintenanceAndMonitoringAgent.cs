@@ -419,14 +419,7 @@ public partial class MaintenanceAndMonitoringAgent : BaseAgent, IMaintenanceAndM
 
         // Waits for a setup pass or cleanup in progress, so none subscribes after the unsubscribe
         // below or releases the lock after it is disposed. The lock is then kept until disposal.
-        try
-        {
-            _subscriptionLock.Wait();
-        }
-        catch (ObjectDisposedException)
-        {
-            // A second stop (dispose stops again) finds the lock disposed by the first.
-        }
+        TakeSubscriptionLockForStop(_subscriptionLock);
 
         // Block until all subscriptions are unsubscribed from NATS before letting
         // the agent dispose itself.

@@ -451,14 +451,7 @@ public class RegistrationAgent : BaseAgent, IRegistrationAgent
         
         // Waits for a subscription pass in progress, so none stores a subscription after this
         // teardown or releases the lock after it is disposed
-        try
-        {
-            _subscriptionLock.Wait();
-        }
-        catch (ObjectDisposedException)
-        {
-            // A second stop (dispose stops again) finds the lock disposed by the first.
-        }
+        TakeSubscriptionLockForStop(_subscriptionLock);
         // Dispose ephemeral subscriptions, removing them from the info client so a later agent can subscribe
         _natsInfoClient.UnsubscribeByDeviceAsync(SerialNumber).GetAwaiter().GetResult();
         _ephemeralPublicKeySubscription?.Dispose();
